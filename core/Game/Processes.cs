@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace Lotr.Updater.Core.Game
+{
+    /// <summary>A running process, by name and id.</summary>
+    public sealed class RunningProcessInfo
+    {
+        /// <summary>The process name.</summary>
+        public string Name { get; set; }
+
+        /// <summary>The process id.</summary>
+        public int Pid { get; set; }
+    }
+
+    /// <summary>Tells whether Bannerlord or its launcher is running.</summary>
+    public interface IProcessProbe
+    {
+        /// <summary>The game's processes now running; empty when none.</summary>
+        IReadOnlyList<RunningProcessInfo> RunningGameProcesses();
+    }
+
+    /// <summary>Names what has a path open, for "a file is in use" messages.</summary>
+    public interface ILockingProcessFinder
+    {
+        /// <summary>The processes holding any of <paramref name="paths"/>; empty when nobody does or the lookup failed.</summary>
+        IReadOnlyList<RunningProcessInfo> WhoLocks(IReadOnlyList<string> paths);
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for the team's release server (stubs/): builds the local web app.
+using System.IO;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace LotR.DevServer
+{
+    /// <summary>What every route needs: the data folder and the signing key.</summary>
+    public sealed class DevData
+    {
+        /// <summary>The data folder the server serves from.</summary>
+        public string Dir { get; set; }
+
+        /// <summary>The signing key.</summary>
+        public DevKeys Keys { get; set; }
+    }
+
+    /// <summary>The dev server as a web app, so tests can start it in-process on a free port.</summary>
+    public static class DevServerApp
+    {
+        /// <summary>The app bound to 127.0.0.1:<paramref name="port"/> (0 = a free port, see <c>app.Urls</c> once started).</summary>
+        public static WebApplication Build(string dataDir, int port)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            var app = builder.Build();
+            var data = new DevData { Dir = Path.GetFullPath(dataDir), Keys = DevKeys.LoadOrCreate(dataDir) };
+            // Each part of the server's work maps its own routes (ServerEndpoints gives the layout).
+            app.MapGet("/", () => "LotR MP dev server");
+            return app;
+        }
+    }
+}
