@@ -1,9 +1,12 @@
 using System;
+using System.IO;
+using Lotr.Updater.Core.IO;
 using Lotr.Updater.Core.Game;
 using Lotr.Updater.Core.Logging;
 using Lotr.Updater.Core.Model;
 using Lotr.Updater.Core.Net;
 using Lotr.Updater.Core.Security;
+using LotR.Releases.Model;
 
 namespace Lotr.Updater.Core
 {
@@ -65,5 +68,31 @@ namespace Lotr.Updater.Core
 
         /// <summary>Writes <see cref="State"/> to its file.</summary>
         public void SaveState() => State.Save(Paths.StateFile);
+
+        /// <summary>Where the manifest of the release installed last is kept.</summary>
+        public string InstalledManifestFile => Path.Combine(Paths.Home, "installed-release.json");
+
+        /// <summary>The release installed last on this PC, or null when none is recorded.</summary>
+        public ReleaseManifest InstalledManifest
+        {
+            get
+            {
+                try { return File.Exists(InstalledManifestFile) ? ReleaseManifest.Parse(File.ReadAllText(InstalledManifestFile)) : null; }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
+                {
+                    // An unreadable record counts as nothing installed; the next check plans a full install.
+                    return null;
+                }
+            }
+        }
+
+        /// <summary>Records <paramref name="m"/> as installed, for the next check.</summary>
+        internal void RecordInstalled(ReleaseManifest m)
+        {
+            AtomicFile.WriteAllText(InstalledManifestFile, m.ToJson());
+            State.InstalledReleaseId = m.ReleaseId;
+            State.PendingReleaseId = null;
+            SaveState();
+        }
     }
 }
