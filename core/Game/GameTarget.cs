@@ -25,5 +25,11 @@ namespace Lotr.Updater.Core.Game
 
         /// <summary>Whether the updater may write in Modules; null when not known.</summary>
         public bool? Writable { get; set; }
+
+        /// <summary>
+        /// The Steam Workshop content folder of Bannerlord (<c>steamapps\workshop\content\261550</c>)
+        /// in the same library, or null: copies of our modules there are read, never changed.
+        /// </summary>
+        public string WorkshopPath { get; set; }
     }
 }
