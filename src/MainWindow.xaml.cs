@@ -145,9 +145,9 @@ public partial class MainWindow : Window
         if (_tray is null)
         {
             _tray = new Platform.TrayIcon(Program.ExePath,
-                onShow: () => Dispatcher.BeginInvoke(ShowFromTray),
-                onCheck: () => Dispatcher.BeginInvoke(() => _vm.CheckAsync(automatic: true)),
-                onExit: () => Dispatcher.BeginInvoke(ExitFromTray));
+                open: () => Dispatcher.BeginInvoke(ShowFromTray),
+                check: () => Dispatcher.BeginInvoke(() => _vm.CheckAsync(userAsked: false)),
+                exit: () => Dispatcher.BeginInvoke(ExitFromTray));
         }
         _tray.Visible = true;
         _vm.InTray = true;

@@ -1215,14 +1215,14 @@ namespace Lotr.Updater.ViewModels
         {
             get
             {
-                return _sealCmd ?? (_sealCmd = new RelayCommand(delegate
+                return _sealCmd ?? (_sealCmd = new RelayCommand(delegate ()
                 {
                     // The seal acts through the same command as its kind, so the same enable rules
                     // apply.
                     if (SealKind == "update") UpdateNowCommand.Execute(null);
                     else if (SealKind == "play") LaunchCommand.Execute(null);
                     else if (SealKind == "locate") BrowseGameCommand.Execute(null);
-                }, delegate
+                }, delegate ()
                 { return SealKind == "update" ? UpdateNowCommand.CanExecute(null) : SealKind == "play" ? LaunchCommand.CanExecute(null) : SealKind == "locate" && BrowseGameCommand.CanExecute(null); }));
             }
         }
@@ -1230,7 +1230,7 @@ namespace Lotr.Updater.ViewModels
         {
             get
             {
-                return _updateNowCmd ?? (_updateNowCmd = new RelayCommand(delegate
+                return _updateNowCmd ?? (_updateNowCmd = new RelayCommand(delegate ()
                 {
                     var plan = _latest?.Plan;
                     if (plan == null || !plan.HasChanges) return;
@@ -1239,20 +1239,20 @@ namespace Lotr.Updater.ViewModels
                     // nothing but Message issues. Otherwise the plan stays open for the player.
                     if (plan.IsBlocked || plan.Issues.Any(i => i.Severity != IssueSeverity.Message)) return;
                     InstallAsync();
-                }, delegate { return !Busy && _latest?.Plan != null && _latest.Plan.HasChanges; }));
+                }, delegate () { return !Busy && _latest?.Plan != null && _latest.Plan.HasChanges; }));
             }
         }
         public RelayCommand DetailsCommand
         {
             get
             {
-                return _detailsCmd ?? (_detailsCmd = new RelayCommand(delegate
+                return _detailsCmd ?? (_detailsCmd = new RelayCommand(delegate ()
                 {
                     // During an install, or when there is no pending change, Details opens the
                     // Progress page instead of a plan.
                     if (_installing || _latest?.Plan == null || !_latest.Plan.HasChanges) { Page = Page.Progress; return; }
                     ShowPlan(_latest.Plan, "Update to " + ReleaseLabel(_latest.Manifest));
-                }, delegate { return _installing || !Busy; }));
+                }, delegate () { return _installing || !Busy; }));
             }
         }
 
