@@ -69,5 +69,8 @@ namespace Lotr.Updater.Core.Net
 
         // Any channel other than "beta" reads as stable.
         private static string Channel(string channel) => channel == "beta" ? "beta" : "stable";
+
+        /// <summary>The team's Chronicles page (full release notes and news) on the server's site; opened in the browser, not fetched.</summary>
+        public string Chronicles => Base + "chronicles/";
     }
 }
