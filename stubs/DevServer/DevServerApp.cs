@@ -30,6 +30,7 @@ namespace LotR.DevServer
             // Each part of the server's work maps its own routes (ServerEndpoints gives the layout).
             app.MapGet("/", () => "LotR MP dev server");
             app.MapUpdaterReleases(data);
+            app.MapSite(data);
             return app;
         }
     }
