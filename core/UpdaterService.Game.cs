@@ -19,7 +19,10 @@ namespace Lotr.Updater.Core
             return search;
         }
 
-        /// <summary>Uses the folder the player picked, when it is the game.</summary>
+        /// <summary>
+        /// Uses the folder the player picked, when it is the game (its store read from the folder's layout);
+        /// otherwise the search's message says why, and the game already in use stays.
+        /// </summary>
         public GameSearch ChooseGame(string folder)
         {
             var search = _games.Examine(folder, GameStore.None);
