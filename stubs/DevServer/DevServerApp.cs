@@ -29,6 +29,7 @@ namespace LotR.DevServer
             var data = new DevData { Dir = Path.GetFullPath(dataDir), Keys = DevKeys.LoadOrCreate(dataDir) };
             // Each part of the server's work maps its own routes (ServerEndpoints gives the layout).
             app.MapGet("/", () => "LotR MP dev server");
+            app.MapReleases(data);
             return app;
         }
     }
