@@ -25,6 +25,7 @@ namespace Lotr.Updater.Core
         /// </summary>
         public async Task<CheckResult> CheckAsync(IProgress<string> status, CancellationToken ct)
         {
+            StartEngine();
             if (Game == null) { status?.Report("Looking for the game…"); LocateGame(); }
             if (Game == null) return new CheckResult { Error = "The game was not found.", ErrorDetail = LastSearch?.Message };
             var channel = State.Channel == "beta" ? "beta" : "stable";

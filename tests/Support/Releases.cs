@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Lotr.Updater.Core;
+using Xunit;
 
 namespace Lotr.Updater.Tests.Support
 {
@@ -63,6 +67,15 @@ namespace Lotr.Updater.Tests.Support
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to, true);
             }
+        }
+
+        /// <summary>Checks and installs what the server offers.</summary>
+        public static async Task<CheckResult> InstallLatest(UpdaterService svc, IProgress<Lotr.Updater.Core.Install.EngineProgress> progress = null)
+        {
+            var r = await svc.CheckAsync(null, CancellationToken.None);
+            Assert.Null(r.Error);
+            await svc.InstallAsync(r.Plan, progress, CancellationToken.None);
+            return r;
         }
     }
 
