@@ -31,6 +31,7 @@ namespace LotR.DevServer
             app.MapGet("/", () => "LotR MP dev server");
             app.MapUpdaterReleases(data);
             app.MapSite(data);
+            app.MapReleases(data);
             return app;
         }
     }
