@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using LotR.GameDetection;
 using Lotr.Updater.Core.Game;
 
@@ -11,10 +13,12 @@ namespace Lotr.Updater.Core
         /// <summary>The last search, whose message says why no game was found.</summary>
         public GameSearch LastSearch { get; private set; }
 
-        /// <summary>Searches for the game and uses the first one found.</summary>
+        /// <summary>Searches for the game and uses the first one found; a folder the player picked earlier comes first.</summary>
         public GameSearch LocateGame()
         {
-            var search = _games.Locate(Config);
+            // In a dev run the fixed game folder stays the only game.
+            var search = !Config.Dev && !string.IsNullOrEmpty(State.GameFolder) ? _games.Examine(State.GameFolder, GameStore.None) : null;
+            if (search == null || search.Found.Count == 0) search = _games.Locate(Config);
             Use(search);
             return search;
         }
@@ -27,6 +31,13 @@ namespace Lotr.Updater.Core
         {
             var search = _games.Examine(folder, GameStore.None);
             Use(search);
+            if (search.Found.Count > 0)
+            {
+                // Remembered, so the next start (and the uninstall dialog) uses the same game.
+                State.GameFolder = Game.Root;
+                try { SaveState(); }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { Log.Warn("Could not save the game folder: " + e.Message); }
+            }
             return search;
         }
 

@@ -22,6 +22,9 @@ namespace Lotr.Updater.Core
         private readonly GameLocator _games;
         private readonly Func<DateTime> _utcNow;
         private readonly Random _random;
+        private readonly object _installedGate = new object();
+        private ReleaseManifest _installed;
+        private bool _installedRead;
 
         /// <summary>
         /// A service for this start. Every argument after <paramref name="paths"/> may be null and
@@ -77,11 +80,19 @@ namespace Lotr.Updater.Core
         {
             get
             {
-                try { return File.Exists(InstalledManifestFile) ? ReleaseManifest.Parse(File.ReadAllText(InstalledManifestFile)) : null; }
-                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
+                // Read once and then kept: the window asks for it on every repaint, and a reader holding
+                // the file open would make the replace in RecordInstalled fail on Windows.
+                lock (_installedGate)
                 {
-                    // An unreadable record counts as nothing installed; the next check plans a full install.
-                    return null;
+                    if (_installedRead) return _installed;
+                    try { _installed = File.Exists(InstalledManifestFile) ? ReleaseManifest.Parse(File.ReadAllText(InstalledManifestFile)) : null; }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
+                    {
+                        // An unreadable record counts as nothing installed; the next check plans a full install.
+                        _installed = null;
+                    }
+                    _installedRead = true;
+                    return _installed;
                 }
             }
         }
@@ -89,7 +100,12 @@ namespace Lotr.Updater.Core
         /// <summary>Records <paramref name="m"/> as installed, for the next check.</summary>
         internal void RecordInstalled(ReleaseManifest m)
         {
-            AtomicFile.WriteAllText(InstalledManifestFile, m.ToJson());
+            lock (_installedGate)
+            {
+                AtomicFile.WriteAllText(InstalledManifestFile, m.ToJson());
+                _installed = m;
+                _installedRead = true;
+            }
             State.InstalledReleaseId = m.ReleaseId;
             State.PendingReleaseId = null;
             SaveState();

@@ -109,6 +109,7 @@ namespace Lotr.Updater.Tests
             Assert.Equal(ProblemKind.RollbackIncomplete, p.Kind);
             Assert.Contains("IOException: locked", p.Detail);
             Assert.Equal(ProblemKind.FileInUse, PlayerErrors.ForVerify(new FileInUseException("a.dll", new[] { "Bannerlord" }, null)).Kind);
+            Assert.Equal("Nothing is installed yet.", PlayerErrors.ForVerify(new InvalidOperationException("Nothing is installed yet.")).Message);
         }
     }
 }

@@ -124,6 +124,8 @@ namespace Lotr.Updater.Tests
             Assert.Same(g, svc.Game);
             Assert.Equal(Path.Combine(w.Root, expectedRoot), g.Root);
             Assert.Equal(store, g.Store);
+            // The next start finds the picked folder, which no store knows of.
+            Assert.Equal(g.Root, Service(w, new GameSearchRoots()).LocateGame().Found[0].Root);
         }
 
         private static string Entry(string id, bool on) =>
@@ -184,7 +186,8 @@ namespace Lotr.Updater.Tests
             Assert.Equal(LauncherSelectionOutcome.AlreadyTicked, again.Outcome);
             Assert.Null(again.Undo);
 
-            Assert.Equal(LauncherSelectionOutcome.Changed, sel.Undo(r.Undo).Outcome);
+            var back = sel.Undo(r.Undo);
+            Assert.Equal((LauncherSelectionOutcome.Changed, false), (back.Outcome, back.Ok)); // unticked again: not shown as ticked
             Assert.Equal(before, File.ReadAllBytes(file));
         }
 

@@ -23,7 +23,7 @@ namespace Lotr.Updater.Tests
         private static async Task<TestWorld> World()
         {
             var w = new TestWorld();
-            foreach (var v in new[] { "0.9.0", "1.2.0", "1.1.0" })
+            foreach (var v in new[] { "0.9.0", "v1.2", "1.1.0" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ServedExe(w, v)));
                 File.WriteAllBytes(ServedExe(w, v), Build(v));
@@ -44,7 +44,7 @@ namespace Lotr.Updater.Tests
 
             var pending = await Stage(w.Service());
             Assert.Equal("1.2.0", pending.Version);
-            Assert.Equal(Build("1.2.0"), File.ReadAllBytes(pending.ExePath));
+            Assert.Equal(Build("v1.2"), File.ReadAllBytes(pending.ExePath));
             Assert.Equal("1.2.0", su.Pending.Version);
 
             var cfg = w.Config();
@@ -70,9 +70,9 @@ namespace Lotr.Updater.Tests
             var offer = await svc.SelfUpdate.CheckAsync("stable", null, CancellationToken.None);
             if (tamper)
             {
-                var bytes = Build("1.2.0");
+                var bytes = Build("v1.2");
                 bytes[3] ^= 1;   // same size, so only the hash can tell
-                File.WriteAllBytes(ServedExe(w, "1.2.0"), bytes);
+                File.WriteAllBytes(ServedExe(w, "v1.2"), bytes);
             }
             await Assert.ThrowsAsync<SelfUpdateException>(() => svc.SelfUpdate.DownloadAsync(offer, null, CancellationToken.None));
             Assert.Null(svc.SelfUpdate.Pending);
@@ -92,7 +92,7 @@ namespace Lotr.Updater.Tests
             var swap = SelfUpdateSwap.ApplyPending(paths, paths.InstalledExe, "1.0.0", svc.Log);
             Assert.True(swap.Swapped);
             Assert.Equal(paths.InstalledExe, swap.RelaunchExe);
-            Assert.Equal(Build("1.2.0"), File.ReadAllBytes(paths.InstalledExe));
+            Assert.Equal(Build("v1.2"), File.ReadAllBytes(paths.InstalledExe));
             Assert.Equal("build 1.0.0", File.ReadAllText(paths.PreviousExe));
             Assert.Equal("1.0.0", SelfUpdateSwap.PreviousVersion(paths));
             Assert.Null(PendingSelfUpdate.Load(paths));

@@ -133,7 +133,9 @@ namespace Lotr.Updater.Core.Game
                 return Result(LauncherSelectionOutcome.ChangedSince,
                     "The launcher's list changed after the tick, so it was left as it is. The list from before the tick is kept in " + undo.BackupPath + ".");
             AtomicFile.WriteAllBytes(FilePath, undo.Previous);
-            return Result(LauncherSelectionOutcome.Changed, "The launcher's mod list is back as it was before the tick.");
+            var undone = Result(LauncherSelectionOutcome.Changed, "The launcher's mod list is back as it was before the tick.");
+            undone.Undone = true;
+            return undone;
         }
 
         private LauncherSelectionResult Running()

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 
@@ -17,15 +18,23 @@ namespace Lotr.Updater.Core.IO
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(path));
             Directory.CreateDirectory(dir);
-            var tmp = path + ".tmp";
-            using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+            // A name of its own, so two threads saving the same file do not collide on the temporary one.
+            var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
             {
-                f.Write(data, 0, data.Length);
-                f.Flush(true);
+                using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    f.Write(data, 0, data.Length);
+                    f.Flush(true);
+                }
+                // File.Replace needs an existing target; a first write is a plain move.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
             }
-            // File.Replace needs an existing target; a first write is a plain move.
-            if (File.Exists(path)) File.Replace(tmp, path, null);
-            else File.Move(tmp, path);
+            finally
+            {
+                if (File.Exists(tmp)) File.Delete(tmp);
+            }
         }
     }
 }

@@ -118,7 +118,8 @@ namespace Lotr.Updater.Core.Install
                 case ProblemKind.AccessDenied: msg = "Windows did not let the updater read the mod files: check that the folder is not read-only and that your antivirus allows the updater."; break;
                 case ProblemKind.FileInUse: msg = "A mod file is in use by another program" + Holders(e) + ": close it (and Bannerlord) and verify again."; break;
                 case ProblemKind.Network: msg = "The release could not be fetched to compare with: check your connection and verify again."; break;
-                default: msg = "Verify could not finish. Try again, or send a support log."; break;
+                // The service says in words what is missing (no game, nothing installed yet).
+                default: msg = e is InvalidOperationException ? e.Message : "Verify could not finish. Try again, or send a support log."; break;
             }
             return new Problem { Kind = kind, Message = msg, Detail = Technical(e) };
         }

@@ -32,6 +32,9 @@ namespace Lotr.Updater.Core.Model
         /// <summary>An older release the player agreed to go back to.</summary>
         public string AcceptedRollbackId { get; set; }
 
+        /// <summary>The game folder the player picked in Settings; it is looked at first at the next start.</summary>
+        public string GameFolder { get; set; }
+
         /// <summary>Reads the state; a missing or unreadable file gives the defaults.</summary>
         public static UpdaterState Load(string file)
         {

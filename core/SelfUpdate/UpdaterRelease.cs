@@ -44,7 +44,9 @@ namespace Lotr.Updater.Core.SelfUpdate
             catch (JsonException e) { throw new SelfUpdateException("The updater release document is unreadable (" + e.Message + ").", e); }
             var r = new UpdaterRelease
             {
-                Version = (string)o["version"],
+                // The same major.minor.build form the running exe reports, so the probation ticket
+                // and the swapped-in copy name the version alike ("v1.2" is 1.2.0).
+                Version = SelfInstallPolicy.NormalizeFileVersion((string)o["version"]),
                 Sha256 = ((string)o["sha256"] ?? "").Trim().ToLowerInvariant(),
                 Size = o["size"] != null && o["size"].Type == JTokenType.Integer ? (long)o["size"] : -1,
                 Notes = (string)o["notes"] ?? "",

@@ -45,7 +45,10 @@ namespace LotR.DevServer
             const string marker = "__version__";
             app.MapGet(PathOf(layout.UpdaterExe(marker)).Replace(marker, "{version}"), (string version) =>
             {
-                var exe = Channels.Select(c => ExeOf(data, c, version)).FirstOrDefault(File.Exists);
+                // The updater asks by the version's x.y.z form; the folder may be named "v1.2".
+                var exe = AppVersions.Compare(version, null) <= 0 ? null : Channels.Select(c => ChannelDir(data, c)).Where(Directory.Exists)
+                    .SelectMany(Directory.GetDirectories).Where(d => AppVersions.Compare(Path.GetFileName(d), version) == 0)
+                    .Select(d => Path.Combine(d, UpdaterPaths.ExeName)).FirstOrDefault(File.Exists);
                 return exe == null ? Results.NotFound() : Results.File(exe, "application/octet-stream");
             });
         }
@@ -55,11 +58,7 @@ namespace LotR.DevServer
         private static string ChannelDir(DevData data, string channel) => Path.Combine(data.Dir, "updater", channel);
 
         private static string ExeOf(DevData data, string channel, string version)
-        {
-            // A version is one folder name, never a path.
-            if (string.IsNullOrEmpty(version) || version.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || version.Contains("..")) return null;
-            return Path.Combine(ChannelDir(data, channel), version, UpdaterPaths.ExeName);
-        }
+            => Path.Combine(ChannelDir(data, channel), version, UpdaterPaths.ExeName);
 
         /// <summary>The release document of the channel's newest build, or null when it has none.</summary>
         private static byte[] Document(DevData data, string channel)
