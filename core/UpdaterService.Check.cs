@@ -28,7 +28,7 @@ namespace Lotr.Updater.Core
             StartEngine();
             if (Game == null) { status?.Report("Looking for the game…"); LocateGame(); }
             if (Game == null) return new CheckResult { Error = "The game was not found.", ErrorDetail = LastSearch?.Message };
-            var channel = State.Channel == "beta" ? "beta" : "stable";
+            var channel = ServerEndpoints.Channel(State.Channel);
             byte[] bytes;
             string sig;
             try
@@ -78,7 +78,7 @@ namespace Lotr.Updater.Core
 
             status?.Report("Comparing your mod files with the release…");
             InstallPlan plan;
-            try { plan = Planner.Build(m, installed, Game, signature.Message, false); }
+            try { plan = Planner.Build(m, installed, Game, signature.Message); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException)
             {
                 Log.Warn("Check could not read the mod files: " + e.Message);

@@ -53,7 +53,7 @@ namespace Lotr.Updater.Core
             if (plan == null || !plan.HasChanges || !State.PreDownload) return false;
             var due = PreDownloadPolicy.DueUtc(State);
             if (due != null && due.Value > _utcNow()) return false;
-            await Engine.DownloadAsync(InstallEngine.PiecesOf(plan), progress, ct).ConfigureAwait(false);
+            await Engine.DownloadAsync(plan.PiecesToFetch(), progress, ct).ConfigureAwait(false);
             Log.Info("Release " + plan.Manifest.ReleaseId + " is downloaded in the background; installing it takes seconds.");
             return true;
         }

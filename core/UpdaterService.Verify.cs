@@ -29,7 +29,7 @@ namespace Lotr.Updater.Core
                 int total = m.Modules.Sum(x => x.Files.Count);
                 foreach (var mod in m.Modules)
                 {
-                    var folder = ModuleCopies.Under(Game.ModulesPath, mod.Folder);
+                    var folder = ModuleCopies.ModuleFolder(Game.ModulesPath, mod.Folder);
                     foreach (var f in mod.Files)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -44,7 +44,7 @@ namespace Lotr.Updater.Core
                 }
                 report.Duplicates.AddRange(FindDuplicates(m));
                 // The hashes were just read again, so the planner's view is exactly what was found.
-                report.RepairPlan = Planner.Build(m, m, Game, "The release installed on this PC (its signature was checked when it was installed).", reread: false);
+                report.RepairPlan = Planner.Build(m, m, Game, "The release installed on this PC (its signature was checked when it was installed).");
                 Log.Info("Verify: " + report.Ok + " of " + report.Checked + " files correct, " + report.Missing.Count + " missing, " + report.Modified.Count + " different, "
                          + report.Extra.Count + " extra, " + report.MarkOfTheWebCleared + " internet marks removed, " + report.Duplicates.Count + " other copies.");
                 return report;
@@ -52,7 +52,7 @@ namespace Lotr.Updater.Core
         }
 
         /// <summary>The NTFS stream Windows adds to downloaded files; a DLL carrying it may be refused.</summary>
-        internal static string MarkOfTheWebPath(string file)
+        private static string MarkOfTheWebPath(string file)
         {
             var p = Path.GetFullPath(file) + ":Zone.Identifier";
             if (Path.DirectorySeparatorChar != '\\') return p;
@@ -74,7 +74,7 @@ namespace Lotr.Updater.Core
             var ours = new HashSet<string>(mod.Files.Select(f => f.Path.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase);
             return Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
                 .Select(f => f.Substring(folder.Length + 1).Replace('\\', '/'))
-                .Where(rel => !ours.Contains(rel) && !rel.StartsWith(".lotr-staging/", StringComparison.Ordinal))
+                .Where(rel => !ours.Contains(rel) && !rel.StartsWith(InstallEngine.StagingName + "/", StringComparison.Ordinal))
                 .Select(rel => mod.Folder + "/" + rel);
         }
 
@@ -82,13 +82,12 @@ namespace Lotr.Updater.Core
         {
             foreach (var mod in m.Modules)
             {
-                var ours = Path.GetFullPath(ModuleCopies.Under(Game.ModulesPath, mod.Folder));
+                var ours = Path.GetFullPath(ModuleCopies.ModuleFolder(Game.ModulesPath, mod.Folder));
                 foreach (var dir in Directory.GetDirectories(Game.ModulesPath))
                     if (!string.Equals(Path.GetFullPath(dir), ours, StringComparison.OrdinalIgnoreCase) && string.Equals(ModuleCopies.IdOf(dir), mod.Id, StringComparison.OrdinalIgnoreCase))
                         yield return new DuplicateCopy { Id = mod.Id, Path = dir, Where = "another folder in the game's Modules", Advice = "Tick only one copy in the launcher, or remove the other one." };
-                foreach (var w in ModuleCopies.WorkshopItems(Game.WorkshopPath))
+                foreach (var w in ModuleCopies.WorkshopCopies(Game, mod))
                 {
-                    if (!string.Equals(ModuleCopies.IdOf(w.Root), mod.Id, StringComparison.OrdinalIgnoreCase) && !string.Equals(Path.GetFileName(w.Root), mod.Folder, StringComparison.OrdinalIgnoreCase)) continue;
                     yield return new DuplicateCopy
                     {
                         Id = mod.Id, Path = w.Root, Where = "Steam Workshop", IsWorkshop = true,

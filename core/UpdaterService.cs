@@ -72,8 +72,8 @@ namespace Lotr.Updater.Core
         /// <summary>Writes <see cref="State"/> to its file.</summary>
         public void SaveState() => State.Save(Paths.StateFile);
 
-        /// <summary>Where the manifest of the release installed last is kept.</summary>
-        public string InstalledManifestFile => Path.Combine(Paths.Home, "installed-release.json");
+        // Where the manifest of the release installed last is kept.
+        private string InstalledManifestFile => Path.Combine(Paths.Home, "installed-release.json");
 
         /// <summary>The release installed last on this PC, or null when none is recorded.</summary>
         public ReleaseManifest InstalledManifest
@@ -85,12 +85,8 @@ namespace Lotr.Updater.Core
                 lock (_installedGate)
                 {
                     if (_installedRead) return _installed;
-                    try { _installed = File.Exists(InstalledManifestFile) ? ReleaseManifest.Parse(File.ReadAllText(InstalledManifestFile)) : null; }
-                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
-                    {
-                        // An unreadable record counts as nothing installed; the next check plans a full install.
-                        _installed = null;
-                    }
+                    // An unreadable record counts as nothing installed; the next check plans a full install.
+                    _installed = JsonFile.Read<ReleaseManifest>(InstalledManifestFile);
                     _installedRead = true;
                     return _installed;
                 }
@@ -102,7 +98,7 @@ namespace Lotr.Updater.Core
         {
             lock (_installedGate)
             {
-                AtomicFile.WriteAllText(InstalledManifestFile, m.ToJson());
+                JsonFile.Write(InstalledManifestFile, m);
                 _installed = m;
                 _installedRead = true;
             }

@@ -54,6 +54,7 @@ namespace Lotr.Updater.Tests
             Assert.DoesNotContain("SHIRE-PC", s);
             Assert.DoesNotContain("81.2.69.160", s);
             Assert.Contains(@"C:\Users\<user>\Documents", s);
+            Assert.Equal(@"C:\Users\<user>\x", LogMasker.Mask(@"C:\Users\User\x", "User", "PC1")); // masked once, not inside "<user>"
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -147,11 +146,6 @@ namespace Lotr.Updater.Tests
             },
         };
 
-        private sealed class FakeProbe : IProcessProbe
-        {
-            public List<RunningProcessInfo> Running { get; } = new List<RunningProcessInfo>();
-            public IReadOnlyList<RunningProcessInfo> RunningGameProcesses() => Running;
-        }
 
         private static string Section(string xml, string name) =>
             xml.Substring(xml.IndexOf("<" + name + ">"), xml.IndexOf("</" + name + ">") - xml.IndexOf("<" + name + ">"));

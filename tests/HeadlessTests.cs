@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lotr.Updater.Core;
-using Lotr.Updater.Core.Game;
 using Lotr.Updater.Core.Headless;
 using Lotr.Updater.Core.Model;
 using Lotr.Updater.Tests.Support;
@@ -14,14 +13,9 @@ namespace Lotr.Updater.Tests
 {
     public class HeadlessTests
     {
-        private sealed class NoGameProcesses : IProcessProbe
-        {
-            public IReadOnlyList<RunningProcessInfo> RunningGameProcesses() => new RunningProcessInfo[0];
-        }
-
         // The service as Program.RunHeadless builds it.
         private static UpdaterService Service(TestWorld w, UpdaterConfig cfg = null)
-            => new UpdaterService(cfg ?? w.Config(), new UpdaterPaths(w.Home), null, null, null, new NoGameProcesses(), null, null, null, null);
+            => new UpdaterService(cfg ?? w.Config(), new UpdaterPaths(w.Home), null, null, null, new FakeProbe(), null, null, null, null);
 
         private static async Task<(int Code, Dictionary<string, string> Lines)> Run(UpdaterService svc, HeadlessOptions o)
         {

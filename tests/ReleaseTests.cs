@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -148,18 +147,13 @@ namespace Lotr.Updater.Tests
             Assert.True(r.Plan.HasChanges);
         }
 
-        private sealed class GameRunning : IProcessProbe
-        {
-            public IReadOnlyList<RunningProcessInfo> RunningGameProcesses() => new[] { new RunningProcessInfo { Name = "Bannerlord", Pid = 42 } };
-        }
-
         [Fact]
         public async Task A_running_game_and_a_folder_windows_wont_let_us_write_block_the_plan()
         {
             using var w = new TestWorld();
             Releases.Publish(w, "2026.01.01-1", Releases.Two());
             await w.StartServerAsync();
-            var svc = new UpdaterService(w.Config(), new UpdaterPaths(w.Home), processes: new GameRunning());
+            var svc = new UpdaterService(w.Config(), new UpdaterPaths(w.Home), processes: new FakeProbe { Running = { new RunningProcessInfo { Name = "Bannerlord", Pid = 42 } } });
             svc.LocateGame();
             svc.Game.Writable = false;
 

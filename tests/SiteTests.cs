@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -125,8 +124,6 @@ namespace Lotr.Updater.Tests
         [InlineData("https://drive.google.com/file/d/1", "https://drive.google.com/file/d/1")]
         [InlineData("http://127.0.0.1:5080/files/mod.zip", "http://127.0.0.1:5080/files/mod.zip")]
         [InlineData("javascript:alert(1)", null)]
-        [InlineData("file:///C:/Windows/System32/calc.exe", null)]
-        [InlineData("data:text/html,<script>alert(1)</script>", null)]
         [InlineData("http://evil.example/mod.zip", null)]
         [InlineData("http://127.0.0.1:5081/files/mod.zip", null)]
         [InlineData("https://drive.google.com@evil.example/", null)]

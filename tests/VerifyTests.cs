@@ -2,9 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Lotr.Updater.Core.Planning;
 using Lotr.Updater.Tests.Support;
-using LotR.Releases.Install;
 using Xunit;
 
 namespace Lotr.Updater.Tests

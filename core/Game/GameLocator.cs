@@ -163,7 +163,6 @@ namespace Lotr.Updater.Core.Game
                 Root = game,
                 ModulesPath = modules,
                 Store = store,
-                StoreLabel = LabelOf(store),
                 BinFolderName = bin,
                 GameVersion = VersionOf(game, bin),
                 Writable = CanWrite(modules),
@@ -176,7 +175,7 @@ namespace Lotr.Updater.Core.Game
         private static void Take(GameSearch into, GameSearch one, List<string> notes)
         {
             foreach (var g in one.Found)
-                if (!into.Found.Exists(x => string.Equals(x.Root.TrimEnd('\\', '/'), g.Root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)))
+                if (!into.Found.Exists(x => SteamLibraries.SamePath(x.Root, g.Root)))
                     into.Found.Add(g);
             if (one.Found.Count == 0 && one.Message != null) notes.Add(one.Message);
         }

@@ -15,7 +15,7 @@ namespace Lotr.Updater.Core.Game
         public GameStore Store { get; set; }
 
         /// <summary>The store's name as the player knows it.</summary>
-        public string StoreLabel { get; set; }
+        public string StoreLabel => GameLocator.LabelOf(Store);
 
         /// <summary>The folder under bin\ with the game's exe, or null when unknown.</summary>
         public string BinFolderName { get; set; }

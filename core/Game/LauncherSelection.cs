@@ -133,9 +133,7 @@ namespace Lotr.Updater.Core.Game
                 return Result(LauncherSelectionOutcome.ChangedSince,
                     "The launcher's list changed after the tick, so it was left as it is. The list from before the tick is kept in " + undo.BackupPath + ".");
             AtomicFile.WriteAllBytes(FilePath, undo.Previous);
-            var undone = Result(LauncherSelectionOutcome.Changed, "The launcher's mod list is back as it was before the tick.");
-            undone.Undone = true;
-            return undone;
+            return Result(LauncherSelectionOutcome.Changed, "The launcher's mod list is back as it was before the tick.");
         }
 
         private LauncherSelectionResult Running()

@@ -74,10 +74,7 @@ namespace Lotr.Updater.Core.Game
         public string Message { get; set; }
 
         /// <summary>Our modules are ticked now: they already were, or a tick changed the list (an undo unticks them).</summary>
-        public bool Ok => (Outcome == LauncherSelectionOutcome.AlreadyTicked || Outcome == LauncherSelectionOutcome.Changed) && !Undone;
-
-        // Set on a successful undo, which changes the list back to how it was before the tick.
-        internal bool Undone { get; set; }
+        public bool Ok => Outcome == LauncherSelectionOutcome.AlreadyTicked || (Outcome == LauncherSelectionOutcome.Changed && Undo != null);
 
         /// <summary>Other entries of the Multiplayer list that look like ours (id starting with "LotR") but are not in the release; left as they are.</summary>
         public IReadOnlyList<string> OtherLotREntries { get; set; } = new string[0];

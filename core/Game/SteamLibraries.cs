@@ -75,7 +75,7 @@ namespace Lotr.Updater.Core.Game
                 ? steamapps.Parent.FullName : null;
         }
 
-        private static bool SamePath(string a, string b) =>
+        internal static bool SamePath(string a, string b) =>
             string.Equals(a.TrimEnd('\\', '/'), b.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>One key of a KeyValues file: a string value or a block of children.</summary>

@@ -27,7 +27,7 @@ namespace Lotr.Updater.Core.Install
     /// </summary>
     public sealed class InstallEngine
     {
-        private const string StagingName = ".lotr-staging";
+        internal const string StagingName = ".lotr-staging";
         private const int Parallel = 4;
 
         private readonly UpdaterPaths _paths;
@@ -73,23 +73,14 @@ namespace Lotr.Updater.Core.Install
         {
             foreach (var m in manifest.Modules)
             {
-                if (string.IsNullOrEmpty(m.Folder) || m.Folder.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || m.Folder.Trim('.').Length == 0)
-                    throw new InvalidOperationException("The release names an unsafe module folder: \"" + m.Folder + "\".");
-                var dir = Path.Combine(modulesPath, m.Folder);
+                string dir;
+                // The uninstall dialog reports an InvalidOperationException; an unsafe name is one.
+                try { dir = ModuleCopies.ModuleFolder(modulesPath, m.Folder); }
+                catch (InvalidDataException e) { throw new InvalidOperationException(e.Message, e); }
                 if (!Directory.Exists(dir)) continue;
-                // A read-only file would stop the delete halfway.
-                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
-                Directory.Delete(dir, true);
+                ForceDelete(dir);
                 _log.Info("Deleted the mod folder " + dir);
             }
-        }
-
-        /// <summary>The pieces a plan takes from the server (or the cache): every piece not found in a local file.</summary>
-        internal static List<ManifestPiece> PiecesOf(InstallPlan plan)
-        {
-            return plan.Modules.SelectMany(m => m.Actions).Where(a => a.Source != FileAction.CopyLocal)
-                .SelectMany(a => a.Chunks).Where(c => c.Item2 == null).Select(c => c.Item1)
-                .GroupBy(p => p.Sha256).Select(g => g.First()).ToList();
         }
 
         /// <summary>
@@ -180,7 +171,7 @@ namespace Lotr.Updater.Core.Install
             var newDirs = NewDirs(work);
             var journal = new Journal { BackupPath = plan.BackupPath, NewDirs = newDirs };
 
-            await DownloadAsync(PiecesOf(plan), progress, ct).ConfigureAwait(false);
+            await DownloadAsync(plan.PiecesToFetch(), progress, ct).ConfigureAwait(false);
             try
             {
                 int i = 0;
@@ -401,13 +392,16 @@ namespace Lotr.Updater.Core.Install
                 if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d);
         }
 
+        // A read-only file would stop the delete halfway.
+        private static void ForceDelete(string dir)
+        {
+            foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
+            Directory.Delete(dir, true);
+        }
+
         private void DeleteTree(string dir)
         {
-            try
-            {
-                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
-                Directory.Delete(dir, true);
-            }
+            try { ForceDelete(dir); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { _log.Warn("Could not delete " + dir + ": " + e.Message); }
         }
     }

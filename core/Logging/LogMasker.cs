@@ -20,15 +20,16 @@ namespace Lotr.Updater.Core.Logging
         public static string Mask(string text, string userName, string machineName)
         {
             if (string.IsNullOrEmpty(text)) return text;
-            var s = ProfilePath.Replace(text, "<user>");
-            s = Email.Replace(s, "<email>");
-            s = IPv4.Replace(s, "<ip>");
+            var s = text;
+            // The names go first: a user called "User" would otherwise be found again inside "<user>".
             // Names shorter than three letters would blank out ordinary words.
             if (!string.IsNullOrEmpty(userName) && userName.Length >= 3)
                 s = Regex.Replace(s, @"\b" + Regex.Escape(userName) + @"\b", "<user>", RegexOptions.IgnoreCase);
             if (!string.IsNullOrEmpty(machineName) && machineName.Length >= 3)
                 s = Regex.Replace(s, @"\b" + Regex.Escape(machineName) + @"\b", "<pc>", RegexOptions.IgnoreCase);
-            return s;
+            s = ProfilePath.Replace(s, "<user>");
+            s = Email.Replace(s, "<email>");
+            return IPv4.Replace(s, "<ip>");
         }
     }
 }

@@ -71,7 +71,10 @@ namespace Lotr.Updater.Core.Logging
         public event Action<LogLine> Line;
 
         /// <summary>Today's log file.</summary>
-        public string CurrentFile => Path.Combine(LogDir, "updater-" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
+        public string CurrentFile => FileOf(DateTime.Now);
+
+        // A line goes into the file of its own day, even when it is written just after midnight.
+        private string FileOf(DateTime day) => Path.Combine(LogDir, "updater-" + day.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
 
         /// <summary>Writes a detail line.</summary>
         public void Detail(string message) => Write(LogLevel.Detail, message);
@@ -94,7 +97,7 @@ namespace Lotr.Updater.Core.Logging
                 try
                 {
                     Directory.CreateDirectory(LogDir);
-                    File.AppendAllText(CurrentFile, line.Time.ToString("yyyy-MM-dd ", CultureInfo.InvariantCulture) + line + Environment.NewLine, new UTF8Encoding(false));
+                    File.AppendAllText(FileOf(line.Time), line.Time.ToString("yyyy-MM-dd ", CultureInfo.InvariantCulture) + line + Environment.NewLine, new UTF8Encoding(false));
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {

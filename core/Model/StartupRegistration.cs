@@ -62,7 +62,7 @@ namespace Lotr.Updater.Core.Model
         /// <summary>Deletes the shortcut when it is there.</summary>
         public void Disable()
         {
-            if (_startupFolder.Length > 0 && File.Exists(ShortcutPath)) File.Delete(ShortcutPath);
+            if (IsEnabled) File.Delete(ShortcutPath);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Lotr.Updater.Core.IO;
-using Newtonsoft.Json;
 
 namespace Lotr.Updater.Core.Model
 {
@@ -36,24 +35,9 @@ namespace Lotr.Updater.Core.Model
         public string GameFolder { get; set; }
 
         /// <summary>Reads the state; a missing or unreadable file gives the defaults.</summary>
-        public static UpdaterState Load(string file)
-        {
-            try
-            {
-                if (File.Exists(file))
-                    return JsonConvert.DeserializeObject<UpdaterState>(File.ReadAllText(file)) ?? new UpdaterState();
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
-            {
-                // A damaged settings file must not stop the updater: it starts again from the defaults.
-            }
-            return new UpdaterState();
-        }
+        public static UpdaterState Load(string file) => JsonFile.Read<UpdaterState>(file) ?? new UpdaterState();
 
         /// <summary>Writes the state; throws <see cref="IOException"/> or <see cref="UnauthorizedAccessException"/>.</summary>
-        public void Save(string file)
-        {
-            AtomicFile.WriteAllText(file, JsonConvert.SerializeObject(this, Formatting.Indented));
-        }
+        public void Save(string file) => JsonFile.Write(file, this);
     }
 }

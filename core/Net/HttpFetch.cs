@@ -35,12 +35,9 @@ namespace Lotr.Updater.Core.Net
         private readonly HttpClient _http;
 
         /// <summary>A client with its own connection pool.</summary>
-        public HttpFetch() : this(new HttpClient { Timeout = TimeSpan.FromSeconds(100) }) { }
-
-        /// <summary>A client over <paramref name="http"/>.</summary>
-        public HttpFetch(HttpClient http)
+        public HttpFetch()
         {
-            _http = http;
+            _http = new HttpClient { Timeout = TimeSpan.FromSeconds(100) };
         }
 
         /// <summary>The body of a GET.</summary>

@@ -18,7 +18,6 @@ namespace Lotr.Updater.Core.Net
         /// <summary>The layout under <paramref name="baseUrl"/> (a trailing slash is added).</summary>
         public ServerEndpoints(string baseUrl)
         {
-            if (string.IsNullOrEmpty(baseUrl)) baseUrl = ProductionBase;
             Base = baseUrl.EndsWith("/", StringComparison.Ordinal) ? baseUrl : baseUrl + "/";
         }
 
@@ -67,8 +66,8 @@ namespace Lotr.Updater.Core.Net
             yield return "Support logs (only when you press Send): " + Support;
         }
 
-        // Any channel other than "beta" reads as stable.
-        private static string Channel(string channel) => channel == "beta" ? "beta" : "stable";
+        /// <summary>The channel as the server names it: any channel other than "beta" reads as stable.</summary>
+        public static string Channel(string channel) => channel == "beta" ? "beta" : "stable";
 
         /// <summary>The team's Chronicles page (full release notes and news) on the server's site; opened in the browser, not fetched.</summary>
         public string Chronicles => Base + "chronicles/";

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Lotr.Updater.Core.IO;
 using Lotr.Updater.Core.Model;
-using Newtonsoft.Json;
 
 namespace Lotr.Updater.Core.News
 {
@@ -46,7 +45,7 @@ namespace Lotr.Updater.Core.News
         }
 
         /// <summary>Writes the history to its file.</summary>
-        public void Save() => AtomicFile.WriteAllText(_file, JsonConvert.SerializeObject(_entries, Formatting.Indented));
+        public void Save() => JsonFile.Write(_file, _entries);
 
         /// <summary>At most <paramref name="max"/> entries other than <paramref name="current"/>, most recently seen first.</summary>
         public List<NewsEntry> Previous(NewsEntry current, int max)
@@ -66,18 +65,8 @@ namespace Lotr.Updater.Core.News
         private static bool SameRelease(NewsEntry a, NewsEntry b)
             => a.ReleaseId != null || b.ReleaseId != null ? a.ReleaseId == b.ReleaseId : a.Title == b.Title;
 
+        // Only display history: a damaged file starts again empty rather than stopping the News page.
         private static List<NewsEntry> Load(string file)
-        {
-            try
-            {
-                if (File.Exists(file))
-                    return (JsonConvert.DeserializeObject<List<NewsEntry>>(File.ReadAllText(file)) ?? new List<NewsEntry>()).Where(e => e != null).ToList();
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
-            {
-                // Only display history: a damaged file starts again empty rather than stopping the News page.
-            }
-            return new List<NewsEntry>();
-        }
+            => (JsonFile.Read<List<NewsEntry>>(file) ?? new List<NewsEntry>()).Where(e => e != null).ToList();
     }
 }

@@ -162,5 +162,13 @@ namespace Lotr.Updater.Core.Planning
 
         /// <summary>Something must be dealt with before installing.</summary>
         public bool IsBlocked => Issues.Any(i => i.Severity == IssueSeverity.Blocker);
+
+        /// <summary>The pieces taken from the server (or the download cache): every piece not found in a local file, each once.</summary>
+        internal List<ManifestPiece> PiecesToFetch()
+        {
+            return Modules.SelectMany(m => m.Actions).Where(a => a.Source != FileAction.CopyLocal)
+                .SelectMany(a => a.Chunks).Where(c => c.Item2 == null).Select(c => c.Item1)
+                .GroupBy(p => p.Sha256).Select(g => g.First()).ToList();
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace Lotr.Updater.Core.Planning
         /// <paramref name="previous"/> (the release installed last) that the new one no longer has are
         /// removed; any other file is left alone. <paramref name="reread"/> hashes every file again.
         /// </summary>
-        public InstallPlan Build(ReleaseManifest release, ReleaseManifest previous, GameTarget game, string signatureStatus, bool reread)
+        public InstallPlan Build(ReleaseManifest release, ReleaseManifest previous, GameTarget game, string signatureStatus)
         {
             var plan = new InstallPlan
             {
@@ -48,20 +48,20 @@ namespace Lotr.Updater.Core.Planning
 
             foreach (var m in release.Modules)
             {
-                var folder = ModuleCopies.Under(game.ModulesPath, m.Folder);
+                var folder = ModuleCopies.ModuleFolder(game.ModulesPath, m.Folder);
                 var mp = new ModulePlan { Module = m, TargetFolder = folder, IsNewFolder = !Directory.Exists(folder) };
                 var ws = ModuleCopies.WorkshopCopy(game, m);
                 foreach (var f in m.Files)
                 {
                     var current = ModuleCopies.Under(folder, f.Path);
-                    string sha = File.Exists(current) ? _hashes.Of(current, reread) : null;
+                    string sha = File.Exists(current) ? _hashes.Of(current, false) : null;
                     if (sha == f.Sha256) { mp.UnchangedFiles++; continue; }
                     if (sha == null) current = null;
                     else if (!onDisk.ContainsKey(sha)) onDisk[sha] = (current, false);
                     var wsFile = ws == null ? null : ModuleCopies.Under(ws, f.Path);
                     if (wsFile != null && File.Exists(wsFile) && new FileInfo(wsFile).Length == f.Size)
                     {
-                        var wsSha = _hashes.Of(wsFile, reread);
+                        var wsSha = _hashes.Of(wsFile, false);
                         if (!onDisk.ContainsKey(wsSha)) onDisk[wsSha] = (wsFile, true);
                     }
                     else wsFile = null;
@@ -74,14 +74,13 @@ namespace Lotr.Updater.Core.Planning
             // A module the installed release had and this one drops: its files go, the folder's other files stay.
             foreach (var old in oldModules.Where(o => !release.Modules.Any(m => Same(m.Folder, o.Folder))))
             {
-                var folder = ModuleCopies.Under(game.ModulesPath, old.Folder);
+                var folder = ModuleCopies.ModuleFolder(game.ModulesPath, old.Folder);
                 if (!Directory.Exists(folder)) continue;
                 var mp = new ModulePlan { Module = old, TargetFolder = folder };
                 PlanRemovals(mp, old, null, onDisk);
                 plan.Modules.Add(mp);
             }
 
-            var needed = new List<ManifestPiece>();
             foreach (var c in changed)
             {
                 var pf = new PlannedFile
@@ -108,8 +107,8 @@ namespace Lotr.Updater.Core.Planning
                         var p = c.File.Pieces[i];
                         var local = mine[i] ?? theirs[i];
                         pf.Chunks.Add(Tuple.Create(p, local));
-                        if (local == null) needed.Add(p);
-                        else if (mine[i] != null) { plan.ReusedLocalChunks++; plan.ReusedLocalBytes += p.Size; }
+                        if (local == null) continue;
+                        if (mine[i] != null) { plan.ReusedLocalChunks++; plan.ReusedLocalBytes += p.Size; }
                         else { pf.FromWorkshop = true; plan.WorkshopReusedBytes += p.Size; }
                     }
                     pf.Source = pf.Chunks.Any(x => x.Item2 != null) ? FileAction.Rebuild : FileAction.Download;
@@ -118,7 +117,7 @@ namespace Lotr.Updater.Core.Planning
                 c.Plan.Actions.Add(pf);
             }
             // Pieces already in the download cache (a cancelled try, a background pre-download) are not downloaded again.
-            plan.Downloads = needed.GroupBy(p => p.Sha256).Select(g => g.First())
+            plan.Downloads = plan.PiecesToFetch()
                 .Where(p => { var f = new FileInfo(Path.Combine(_paths.CacheDir, p.Sha256)); return !f.Exists || f.Length != p.Size; })
                 .ToList();
             plan.BackupBytes = plan.Modules.SelectMany(m => m.Actions).Where(a => a.Kind != FileActionKind.Add).Sum(a => a.OldSize);

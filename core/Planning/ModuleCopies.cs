@@ -38,12 +38,22 @@ namespace Lotr.Updater.Core.Planning
         }
 
         /// <summary>The Workshop copy of <paramref name="m"/> (by module id or folder name), or null.</summary>
-        public static string WorkshopCopy(GameTarget game, ManifestModule m)
-        {
-            return WorkshopItems(game?.WorkshopPath)
+        public static string WorkshopCopy(GameTarget game, ManifestModule m) => WorkshopCopies(game, m).Select(w => w.Root).FirstOrDefault();
+
+        public static IEnumerable<(string ItemId, string Root)> WorkshopCopies(GameTarget game, ManifestModule m) =>
+            WorkshopItems(game?.WorkshopPath)
                 .Where(w => string.Equals(IdOf(w.Root), m.Id, StringComparison.OrdinalIgnoreCase)
-                         || string.Equals(Path.GetFileName(w.Root), m.Folder, StringComparison.OrdinalIgnoreCase))
-                .Select(w => w.Root).FirstOrDefault();
+                         || string.Equals(Path.GetFileName(w.Root), m.Folder, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// A module's folder under Modules: one plain folder name, never a path or dots alone, even in a
+        /// signed release.
+        /// </summary>
+        public static string ModuleFolder(string modulesPath, string folder)
+        {
+            if (string.IsNullOrEmpty(folder) || folder.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || folder.Trim('.').Length == 0)
+                throw new InvalidDataException("The release names an unsafe module folder: \"" + folder + "\".");
+            return Under(modulesPath, folder);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Lotr.Updater.Core.Schedule
             nowUtc = AsUtc(nowUtc);
             var site = (musters ?? new List<Muster>())
                 .Where(m => m != null)
-                .Select(m => new UpcomingBattle(AsUtc(m.StartUtc), AsUtc(m.StartUtc) + Length(m), m.Title))
+                .Select(m => new UpcomingBattle(AsUtc(m.StartUtc), AsUtc(m.StartUtc) + Length(m)))
                 .Where(b => b.EndUtc > nowUtc)
                 .OrderBy(b => b.StartUtc)
                 .FirstOrDefault();
@@ -64,7 +64,7 @@ namespace Lotr.Updater.Core.Schedule
                 // Adding whole days to the Paris date, then converting, keeps 20:30 on the Paris clock
                 // across a daylight-saving change. 20:30 is never inside the night-time gap.
                 var start = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(day + RegularStart, DateTimeKind.Unspecified), Paris);
-                if (start + RegularLength > nowUtc) return new UpcomingBattle(start, start + RegularLength, null);
+                if (start + RegularLength > nowUtc) return new UpcomingBattle(start, start + RegularLength);
                 day = day.AddDays(7);
             }
         }

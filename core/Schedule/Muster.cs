@@ -9,9 +9,6 @@ namespace Lotr.Updater.Core.Schedule
         /// <summary>When the battle starts (UTC).</summary>
         [JsonProperty("startUtc")] public DateTime StartUtc { get; set; }
 
-        /// <summary>The battle's name on the site, or null.</summary>
-        [JsonProperty("title")] public string Title { get; set; }
-
         /// <summary>How long it lasts in minutes; null or 0 means the regular length (<see cref="EventSchedule"/>).</summary>
         [JsonProperty("durationMinutes")] public int? DurationMinutes { get; set; }
     }
@@ -20,11 +17,10 @@ namespace Lotr.Updater.Core.Schedule
     public sealed class UpcomingBattle
     {
         /// <summary>A battle starting at <paramref name="startUtc"/> and ending at <paramref name="endUtc"/>.</summary>
-        public UpcomingBattle(DateTime startUtc, DateTime endUtc, string title)
+        public UpcomingBattle(DateTime startUtc, DateTime endUtc)
         {
             StartUtc = startUtc;
             EndUtc = endUtc;
-            Title = title;
         }
 
         /// <summary>When it starts (UTC); in the past while it is under way.</summary>
@@ -32,8 +28,5 @@ namespace Lotr.Updater.Core.Schedule
 
         /// <summary>When it ends (UTC).</summary>
         public DateTime EndUtc { get; }
-
-        /// <summary>Its name from the site, or null for the regular weekly battle.</summary>
-        public string Title { get; }
     }
 }

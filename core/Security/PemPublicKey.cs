@@ -92,17 +92,23 @@ namespace Lotr.Updater.Core.Security
                 _p = start + len;
             }
 
+            private int Next()
+            {
+                if (_p >= _end) throw new CryptographicException("The public key is cut short.");
+                return _b[_p++];
+            }
+
             private (int, int) Header(int tag)
             {
                 if (_p >= _end || _b[_p] != tag) throw new CryptographicException("Unexpected data in the public key.");
                 _p++;
-                int len = _b[_p++];
+                int len = Next();
                 if (len >= 0x80)
                 {
                     int n = len & 0x7F;
                     if (n < 1 || n > 4) throw new CryptographicException("Bad length in the public key.");
                     len = 0;
-                    for (int i = 0; i < n; i++) len = (len << 8) | _b[_p++];
+                    for (int i = 0; i < n; i++) len = (len << 8) | Next();
                 }
                 if (len < 0 || _p + len > _end) throw new CryptographicException("The public key is cut short.");
                 return (_p, len);

@@ -14,9 +14,6 @@ namespace Lotr.Updater.Core.Security
 
         /// <summary>"Signed by the LotR MP team (key …)" or why it was refused.</summary>
         public string Message { get; set; }
-
-        /// <summary>The fingerprint of the key that signed, when one did.</summary>
-        public string KeyFingerprint { get; set; }
     }
 
     /// <summary>
@@ -34,7 +31,7 @@ namespace Lotr.Updater.Core.Security
         public ReleaseVerifier(UpdaterConfig config)
         {
             var pems = ProductionKeysPem.AsEnumerable();
-            if (config != null && config.Dev) pems = pems.Concat(config.TrustedKeysPem);
+            if (config.Dev) pems = pems.Concat(config.TrustedKeysPem);
             foreach (var pem in pems)
             {
                 var der = PemPublicKey.Der(pem);
@@ -59,7 +56,7 @@ namespace Lotr.Updater.Core.Security
                 {
                     rsa.ImportParameters(k.Key);
                     if (rsa.VerifyData(data, sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-                        return new SignatureCheck { Valid = true, KeyFingerprint = k.Fingerprint, Message = "Signed by a trusted release key (" + Short(k.Fingerprint) + ")." };
+                        return new SignatureCheck { Valid = true, Message = "Signed by a trusted release key (" + Short(k.Fingerprint) + ")." };
                 }
             }
             return new SignatureCheck { Message = "The release signature does not match any trusted key: it was changed after signing, or signed by someone else." };

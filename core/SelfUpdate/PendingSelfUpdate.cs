@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using Lotr.Updater.Core.IO;
 using Lotr.Updater.Core.Model;
@@ -28,14 +27,6 @@ namespace Lotr.Updater.Core.SelfUpdate
         [JsonProperty("size")]
         public long Size { get; private set; }
 
-        /// <summary>What changed, from the release document.</summary>
-        [JsonProperty("notes")]
-        public string Notes { get; private set; }
-
-        /// <summary>When it was downloaded (UTC, round-trip form).</summary>
-        [JsonProperty("downloadedAtUtc")]
-        public string DownloadedAtUtc { get; private set; }
-
         /// <summary>The staged exe.</summary>
         [JsonIgnore]
         public string ExePath { get; private set; }
@@ -57,7 +48,7 @@ namespace Lotr.Updater.Core.SelfUpdate
                 var record = RecordOf(paths);
                 var exe = ExeOf(paths);
                 if (!File.Exists(record) || !File.Exists(exe)) return null;
-                var p = JsonConvert.DeserializeObject<PendingSelfUpdate>(File.ReadAllText(record));
+                var p = JsonFile.Read<PendingSelfUpdate>(record);
                 if (p == null || string.IsNullOrEmpty(p.Version) || string.IsNullOrEmpty(p.Sha256)) return null;
                 // The staged file is held to the hash again: a file changed since the check (or a
                 // download cut short by a crash) must never be swapped in.
@@ -72,7 +63,7 @@ namespace Lotr.Updater.Core.SelfUpdate
         }
 
         /// <summary>Stages a checked exe and writes its record; the record goes last, so it only ever names a complete file.</summary>
-        internal static PendingSelfUpdate Stage(UpdaterPaths paths, UpdaterRelease release, byte[] exe, DateTime utcNow)
+        internal static PendingSelfUpdate Stage(UpdaterPaths paths, UpdaterRelease release, byte[] exe)
         {
             Clear(paths);
             AtomicFile.WriteAllBytes(ExeOf(paths), exe);
@@ -81,11 +72,9 @@ namespace Lotr.Updater.Core.SelfUpdate
                 Version = release.Version,
                 Sha256 = release.Sha256,
                 Size = exe.LongLength,
-                Notes = release.Notes,
-                DownloadedAtUtc = utcNow.ToString("o", CultureInfo.InvariantCulture),
                 ExePath = ExeOf(paths),
             };
-            AtomicFile.WriteAllText(RecordOf(paths), JsonConvert.SerializeObject(p, Formatting.Indented));
+            JsonFile.Write(RecordOf(paths), p);
             return p;
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Lotr.Updater.Core.IO;
 using Lotr.Updater.Core.Model;
-using Newtonsoft.Json;
 
 namespace Lotr.Updater.Core.SelfUpdate
 {
@@ -42,23 +41,11 @@ namespace Lotr.Updater.Core.SelfUpdate
         /// <summary>The ticket file; the copy that swapped waits for it to disappear.</summary>
         public static string FileOf(UpdaterPaths paths) => Path.Combine(paths.Home, "self-update-probation.json");
 
-        /// <summary>The ticket, or null when there is none (or it cannot be read).</summary>
-        public static SelfUpdateProbation Load(UpdaterPaths paths)
-        {
-            try
-            {
-                var f = FileOf(paths);
-                return File.Exists(f) ? JsonConvert.DeserializeObject<SelfUpdateProbation>(File.ReadAllText(f)) : null;
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
-            {
-                // An unreadable ticket proves nothing either way; the build carries on.
-                return null;
-            }
-        }
+        /// <summary>The ticket, or null when there is none (or it cannot be read: that proves nothing either way, and the build carries on).</summary>
+        public static SelfUpdateProbation Load(UpdaterPaths paths) => JsonFile.Read<SelfUpdateProbation>(FileOf(paths));
 
         /// <summary>Writes the ticket; throws <see cref="IOException"/> or <see cref="UnauthorizedAccessException"/>.</summary>
-        public void Save(UpdaterPaths paths) => AtomicFile.WriteAllText(FileOf(paths), JsonConvert.SerializeObject(this, Formatting.Indented));
+        public void Save(UpdaterPaths paths) => JsonFile.Write(FileOf(paths), this);
 
         /// <summary>Deletes the ticket. Never throws: it is called on the way out of failures.</summary>
         public static void Clear(UpdaterPaths paths)

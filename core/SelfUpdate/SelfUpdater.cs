@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Lotr.Updater.Core.Logging;
@@ -20,16 +19,12 @@ namespace Lotr.Updater.Core.SelfUpdate
     /// <summary>A newer updater build the server offers on a channel; pass it to <see cref="SelfUpdater.DownloadAsync"/>.</summary>
     public sealed class SelfUpdateOffer
     {
-        internal SelfUpdateOffer(string channel, UpdaterRelease release, byte[] document, string signature)
+        internal SelfUpdateOffer(UpdaterRelease release, byte[] document, string signature)
         {
-            Channel = channel;
             Release = release;
             Document = document;
             Signature = signature;
         }
-
-        /// <summary>The channel it was offered on.</summary>
-        public string Channel { get; }
 
         /// <summary>What the release document says (not yet checked against its signature).</summary>
         public UpdaterRelease Release { get; }
@@ -99,7 +94,7 @@ namespace Lotr.Updater.Core.SelfUpdate
             }
             // A missing signature is not an error here: the download refuses it, with the reason.
             var sig = await _http.GetStringOrNullAsync(_endpoints.UpdaterReleaseSignature(channel), ct).ConfigureAwait(false);
-            return new SelfUpdateOffer(channel, release, doc, sig);
+            return new SelfUpdateOffer(release, doc, sig);
         }
 
         /// <summary>
@@ -126,7 +121,7 @@ namespace Lotr.Updater.Core.SelfUpdate
                 throw new SelfUpdateException("Updater " + r.Version + " refused: the download does not match the signed release (SHA-256 " + sha + ").");
 
             progress?.Report("Staging updater " + r.Version + "…");
-            var pending = PendingSelfUpdate.Stage(_paths, r, exe, DateTime.UtcNow);
+            var pending = PendingSelfUpdate.Stage(_paths, r, exe);
             _log?.Info("Updater " + r.Version + " downloaded and checked (" + check.Message + "); it is used at the next start.");
             return pending;
         }

@@ -104,7 +104,8 @@ namespace LotR.DevServer
                 var infoFile = Path.Combine(dir, "release.json");
                 var info = File.Exists(infoFile) ? JsonConvert.DeserializeObject<ReleaseInfo>(File.ReadAllText(infoFile)) : new ReleaseInfo();
                 var folders = Directory.GetDirectories(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToList();
-                if (folders.Count == 0) return null;
+                // Module folders with no file yet make no release.
+                if (folders.Count == 0 || files.Count == 0) return null;
                 var newest = files.Max(f => File.GetLastWriteTimeUtc(f));
                 var m = new ReleaseManifest
                 {

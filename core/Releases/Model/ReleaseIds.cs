@@ -1,5 +1,3 @@
-using System;
-
 namespace LotR.Releases.Model
 {
     /// <summary>Orders release ids ("2026.12.13-2" before "2026.12.13-10").</summary>
