@@ -1,5 +1,7 @@
 // Stand-in for the team's release server (stubs/): builds the local web app.
+using System;
 using System.IO;
+using Lotr.Updater.Core.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Logging;
@@ -14,6 +16,15 @@ namespace LotR.DevServer
 
         /// <summary>The signing key.</summary>
         public DevKeys Keys { get; set; }
+
+        /// <summary>Core's URL layout; only its paths matter here, so the host is a stand-in.</summary>
+        public ServerEndpoints Layout { get; } = new ServerEndpoints("http://127.0.0.1/");
+
+        /// <summary>
+        /// The route of one of <see cref="Layout"/>'s URLs, so the updater and the server cannot drift
+        /// apart. A "{name}" given to the layout comes back as a route parameter.
+        /// </summary>
+        public static string Route(string url) => Uri.UnescapeDataString(new Uri(url).AbsolutePath);
     }
 
     /// <summary>The dev server as a web app, so tests can start it in-process on a free port.</summary>

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Lotr.Updater.Core.Net;
 using LotR.Releases.Hashing;
 using LotR.Releases.Model;
 using Microsoft.AspNetCore.Builder;
@@ -33,15 +32,13 @@ namespace LotR.DevServer
         public static void MapReleases(this WebApplication app, DevData data)
         {
             var store = new ReleaseStore(data);
-            // Routes come from core's URL layout, so the updater and the server cannot drift apart.
-            var ep = new ServerEndpoints("http://127.0.0.1/");
-            string Route(string url) => "/" + url.Substring(ep.Base.Length);
+            var ep = data.Layout;
             foreach (var channel in new[] { "stable", "beta" })
             {
-                app.MapGet(Route(ep.Manifest(channel)), () => store.Get(channel) is Built b ? Results.Bytes(b.Manifest, "application/json") : Results.NotFound());
-                app.MapGet(Route(ep.ManifestSignature(channel)), () => store.Get(channel) is Built b ? Results.Text(b.Signature) : Results.NotFound());
+                app.MapGet(DevData.Route(ep.Manifest(channel)), () => store.Get(channel) is Built b ? Results.Bytes(b.Manifest, "application/json") : Results.NotFound());
+                app.MapGet(DevData.Route(ep.ManifestSignature(channel)), () => store.Get(channel) is Built b ? Results.Text(b.Signature) : Results.NotFound());
             }
-            app.MapGet(Route(ep.Piece("{sha}")), (HttpContext ctx, string sha) => store.ServePiece(ctx, sha));
+            app.MapGet(DevData.Route(ep.Piece("{sha}")), (HttpContext ctx, string sha) => store.ServePiece(ctx, sha));
         }
 
         /// <summary>release.json: everything is optional.</summary>

@@ -35,16 +35,13 @@ namespace LotR.DevServer
         /// <summary>Maps the routes at the paths <see cref="ServerEndpoints"/> gives.</summary>
         public static void MapSite(this WebApplication app, DevData data)
         {
-            var ep = new ServerEndpoints("http://127.0.0.1/");
-            app.MapGet(Route(ep.Notice), () => JsonFile(Path.Combine(data.Dir, "notice.json")));
-            app.MapGet(Route(ep.SiteHub), () => JsonFile(Path.Combine(data.Dir, "site", "hub.json")));
-            // A marker id turns the endpoint into a route template: security/{releaseId}.json.
-            app.MapGet(Route(ep.Security("RELEASEID")).Replace("RELEASEID", "{releaseId}"), (string releaseId) =>
+            var ep = data.Layout;
+            app.MapGet(DevData.Route(ep.Notice), () => JsonFile(Path.Combine(data.Dir, "notice.json")));
+            app.MapGet(DevData.Route(ep.SiteHub), () => JsonFile(Path.Combine(data.Dir, "site", "hub.json")));
+            app.MapGet(DevData.Route(ep.Security("{releaseId}")), (string releaseId) =>
                 SafeId.IsMatch(releaseId) ? JsonFile(Path.Combine(data.Dir, "security", releaseId + ".json")) : Results.NotFound());
-            app.MapPost(Route(ep.Support), (HttpRequest req) => ReceiveSupport(req, data));
+            app.MapPost(DevData.Route(ep.Support), (HttpRequest req) => ReceiveSupport(req, data));
         }
-
-        private static string Route(string url) => Uri.UnescapeDataString(new Uri(url).AbsolutePath);
 
         private static IResult JsonFile(string path)
             => File.Exists(path) ? Results.Text(File.ReadAllText(path), "application/json", Encoding.UTF8) : Results.NotFound();

@@ -1,5 +1,4 @@
 // Stand-in for the team's release server (stubs/): the updater's own releases, per channel.
-using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,25 +24,22 @@ namespace LotR.DevServer
         /// <summary>Maps the updater release routes of <see cref="ServerEndpoints"/>.</summary>
         public static void MapUpdaterReleases(this WebApplication app, DevData data)
         {
-            // Only the paths of the layout matter; the host is a placeholder.
-            var layout = new ServerEndpoints("http://layout/");
+            var layout = data.Layout;
             foreach (var channel in Channels)
             {
                 var ch = channel;
-                app.MapGet(PathOf(layout.UpdaterRelease(ch)), () =>
+                app.MapGet(DevData.Route(layout.UpdaterRelease(ch)), () =>
                 {
                     var doc = Document(data, ch);
                     return doc == null ? Results.NotFound() : Results.Bytes(doc, "application/json");
                 });
-                app.MapGet(PathOf(layout.UpdaterReleaseSignature(ch)), () =>
+                app.MapGet(DevData.Route(layout.UpdaterReleaseSignature(ch)), () =>
                 {
                     var doc = Document(data, ch);
                     return doc == null ? Results.NotFound() : Results.Text(data.Keys.Sign(doc), "text/plain");
                 });
             }
-            // "{version}" would be escaped by the layout, so a plain marker stands in for it.
-            const string marker = "__version__";
-            app.MapGet(PathOf(layout.UpdaterExe(marker)).Replace(marker, "{version}"), (string version) =>
+            app.MapGet(DevData.Route(layout.UpdaterExe("{version}")), (string version) =>
             {
                 // The updater asks by the version's x.y.z form; the folder may be named "v1.2".
                 var exe = AppVersions.Compare(version, null) <= 0 ? null : Channels.Select(c => ChannelDir(data, c)).Where(Directory.Exists)
@@ -52,8 +48,6 @@ namespace LotR.DevServer
                 return exe == null ? Results.NotFound() : Results.File(exe, "application/octet-stream");
             });
         }
-
-        private static string PathOf(string url) => new Uri(url).AbsolutePath;
 
         private static string ChannelDir(DevData data, string channel) => Path.Combine(data.Dir, "updater", channel);
 
