@@ -49,9 +49,7 @@ namespace Lotr.Updater.Tests
         {
             using var w = new TestWorld();
             var files = Releases.Two();
-            Releases.Publish(w, "2026.01.01-1", files);
-            await w.StartServerAsync();
-            await Releases.InstallLatest(w.Service());
+            await Releases.InstalledAsync(w, files);
             var before = Releases.Snapshot(w.Modules);
             files["LotREvent/big.bin"] = Releases.Noise(12 * 1024, 5);
             files["LotRCore/bin/Core.dll"] = Releases.Noise(4096, 6);
@@ -75,10 +73,7 @@ namespace Lotr.Updater.Tests
         {
             using var w = new TestWorld();
             var files = Releases.Two();
-            Releases.Publish(w, "2026.01.01-1", files);
-            await w.StartServerAsync();
-            var svc = w.Service();
-            await Releases.InstallLatest(svc);
+            var svc = await Releases.InstalledAsync(w, files);
             files["LotRCore/bin/Core.dll"] = Releases.Noise(4096, 7);
             files.Remove("LotREvent/old.txt");
             files["LotREvent/zz/new.txt"] = Releases.Text("new");
@@ -100,10 +95,7 @@ namespace Lotr.Updater.Tests
         {
             using var w = new TestWorld();
             var files = Releases.Two();
-            Releases.Publish(w, "2026.01.01-1", files);
-            await w.StartServerAsync();
-            var svc = w.Service();
-            await Releases.InstallLatest(svc);
+            var svc = await Releases.InstalledAsync(w, files);
             files["LotRCore/bin/Core.dll"] = Releases.Noise(4096, 8);
             files["LotREvent/ModuleData/items.xml"] = Releases.Noise(900, 9);
             Releases.Publish(w, "2026.01.02-1", files);
@@ -137,10 +129,7 @@ namespace Lotr.Updater.Tests
         public async Task RemoveModules_deletes_exactly_the_releases_folders()
         {
             using var w = new TestWorld();
-            Releases.Publish(w, "2026.01.01-1", Releases.Two());
-            await w.StartServerAsync();
-            var svc = w.Service();
-            await Releases.InstallLatest(svc);
+            var svc = await Releases.InstalledAsync(w, Releases.Two());
             TestWorld.Write(w.Modules, "OtherMod/SubModule.xml", "<Module/>");
 
             svc.Engine.RemoveModules(svc.InstalledManifest, svc.Game.ModulesPath);

@@ -14,10 +14,7 @@ namespace Lotr.Updater.Tests
         {
             using var w = new TestWorld();
             var files = Releases.Two();
-            Releases.Publish(w, "2026.01.01-1", files);
-            await w.StartServerAsync();
-            var svc = w.Service();
-            await Releases.InstallLatest(svc);
+            var svc = await Releases.InstalledAsync(w, files);
             var dll = Path.Combine(w.Modules, "LotRCore", "bin", "Core.dll");
             var bytes = File.ReadAllBytes(dll);
             bytes[100] ^= 0xFF;

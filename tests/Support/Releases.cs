@@ -69,6 +69,16 @@ namespace Lotr.Updater.Tests.Support
             }
         }
 
+        /// <summary>Publishes <paramref name="files"/> as release 2026.01.01-1, starts the server and installs it; returns the service that did.</summary>
+        public static async Task<UpdaterService> InstalledAsync(TestWorld w, IDictionary<string, byte[]> files)
+        {
+            Publish(w, "2026.01.01-1", files);
+            await w.StartServerAsync();
+            var svc = w.Service();
+            await InstallLatest(svc);
+            return svc;
+        }
+
         /// <summary>Checks and installs what the server offers.</summary>
         public static async Task<CheckResult> InstallLatest(UpdaterService svc, IProgress<Lotr.Updater.Core.Install.EngineProgress> progress = null)
         {
