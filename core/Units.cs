@@ -5,7 +5,7 @@ namespace Lotr.Updater.Core
     /// <summary>Sizes as a player reads them.</summary>
     public static class Units
     {
-        /// <summary>"512 B", "1.5 KB", "12.3 MB", "1.25 GB" (1 KB = 1024 bytes).</summary>
+        /// <summary>"512 B", "1.5 KB", "12 MB", "1.25 GB" (1 KB = 1024 bytes).</summary>
         public static string Bytes(long n)
         {
             var c = CultureInfo.InvariantCulture;

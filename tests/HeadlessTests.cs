@@ -39,9 +39,17 @@ namespace Lotr.Updater.Tests
             Assert.Equal(("none", "update", "ok", "2026.02.01-1", "OK"), (r["self_update"], r["check"], r["install"], r["installed"], r["result"]));
             foreach (var f in files) Assert.Equal(f.Value, File.ReadAllBytes(Path.Combine(w.Modules, f.Key)));
             Assert.True(File.Exists(Path.Combine(w.Data, "support", r["support_code"] + ".txt")));
+            // Nothing was replaced, so no backup folder was made or named.
+            Assert.False(r.ContainsKey("backup"));
 
             var (again, r2) = await Run(Service(w), new HeadlessOptions { CheckOnly = true });
             Assert.Equal((0, "ok", "OK"), (again, r2["check"], r2["result"]));
+
+            var oldDll = files["LotRCore/bin/Core.dll"];
+            files["LotRCore/bin/Core.dll"] = Releases.Noise(4096, 3);
+            Releases.Publish(w, "2026.02.02-1", files);
+            var (_, r3) = await Run(Service(w), new HeadlessOptions());
+            Assert.Equal(oldDll, File.ReadAllBytes(Path.Combine(r3["backup"], "LotRCore", "bin", "Core.dll")));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -6,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lotr.Updater.Core;
 using Lotr.Updater.Core.Game;
+using Lotr.Updater.Core.Install;
 using Lotr.Updater.Core.Model;
 using Lotr.Updater.Core.Net;
 using Lotr.Updater.Core.Planning;
@@ -163,6 +165,9 @@ namespace Lotr.Updater.Tests
             var blockers = plan.Issues.Where(i => i.Severity == IssueSeverity.Blocker).Select(i => i.Text).ToList();
             Assert.Contains(blockers, t => t.Contains("Bannerlord is running"));
             Assert.Contains(blockers, t => t.Contains("does not let the updater write"));
+            // Installed anyway (the game started after the check), the engine refuses and the player reads why.
+            var e = await Assert.ThrowsAsync<InvalidOperationException>(() => svc.InstallAsync(plan, null, CancellationToken.None));
+            Assert.Contains("Bannerlord is running (Bannerlord)", PlayerErrors.ForInstall(e).Message);
         }
     }
 }

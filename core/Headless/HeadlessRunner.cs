@@ -80,7 +80,8 @@ namespace Lotr.Updater.Core.Headless
                     var backup = await service.InstallAsync(plan, null, ct).ConfigureAwait(false);
                     report.WriteLine("install=ok");
                     report.WriteLine("installed=" + check.Manifest.ReleaseId);
-                    if (!string.IsNullOrEmpty(backup)) report.WriteLine("backup=" + backup);
+                    // The backup folder exists only when the install replaced or removed a file.
+                    if (plan.BackupBytes > 0) report.WriteLine("backup=" + backup);
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {

@@ -103,7 +103,8 @@ namespace Lotr.Updater.Core.Install
                 case ProblemKind.FileInUse: msg = "A mod file is in use by another program" + Holders(e) + ". Nothing was changed: close it (and Bannerlord) and try again."; break;
                 case ProblemKind.Network: msg = "The download did not complete. Nothing was changed, and what was downloaded is kept: try again in a moment."; break;
                 case ProblemKind.Corrupt: msg = "A downloaded file did not match the release. Nothing was changed: try again; if it happens again, send a support log."; break;
-                default: msg = "The update did not complete and your game folder was put back as it was. Try again, or send a support log."; break;
+                // The engine says in words why it would not start (Bannerlord is running).
+                default: msg = e is InvalidOperationException ? e.Message : "The update did not complete and your game folder was put back as it was. Try again, or send a support log."; break;
             }
             return new Problem { Kind = kind, Message = msg, Detail = Technical(e) };
         }

@@ -30,7 +30,7 @@ namespace Lotr.Updater.Core.Planning
         /// <summary>
         /// The plan to bring <paramref name="game"/> to <paramref name="release"/>. Files of
         /// <paramref name="previous"/> (the release installed last) that the new one no longer has are
-        /// removed; any other file is left alone. <paramref name="reread"/> hashes every file again.
+        /// removed; any other file is left alone.
         /// </summary>
         public InstallPlan Build(ReleaseManifest release, ReleaseManifest previous, GameTarget game, string signatureStatus)
         {

@@ -12,7 +12,7 @@ namespace Lotr.Updater.Core.Security
         /// <summary>True when a trusted key signed exactly these bytes.</summary>
         public bool Valid { get; set; }
 
-        /// <summary>"Signed by the LotR MP team (key …)" or why it was refused.</summary>
+        /// <summary>"Signed by a trusted release key (…)" or why it was refused.</summary>
         public string Message { get; set; }
     }
 

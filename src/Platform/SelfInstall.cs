@@ -298,11 +298,13 @@ public static class SelfInstall
         foreach (var f in Directory.Exists(p.Home) ? Directory.GetFiles(p.Home) : new string[0])
             try { IOFile.Delete(f); } catch (Exception) { }
 
-        // The folder goes after this process exits, which it cannot do while it is what is running.
+        // The folder goes once this process has exited: its running exe cannot be deleted before. cmd
+        // tries again each second (ping waits) until the folder is gone, for ten minutes at most, so a
+        // confirmation left open for a while does not keep the folder.
         // The folder reaches cmd through the environment, expanded after the command is parsed.
         var psi = new ProcessStartInfo(
             Path.Combine(Environment.SystemDirectory, "cmd.exe"),
-            "/v:on /c ping 127.0.0.1 -n 4 >nul & rmdir /s /q \"!LOTR_UPDATER_REMOVE_DIR!\"")
+            "/v:on /c for /l %i in (1,1,600) do if exist \"!LOTR_UPDATER_REMOVE_DIR!\" (ping 127.0.0.1 -n 2 >nul & rmdir /s /q \"!LOTR_UPDATER_REMOVE_DIR!\")")
         { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
         // Passing the path through an environment variable with delayed expansion keeps quotes or
         // & in it from being parsed as cmd syntax.
