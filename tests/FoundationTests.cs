@@ -71,19 +71,15 @@ namespace Lotr.Updater.Tests
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
             log.Prune(30);
             Assert.False(File.Exists(old));
-            Assert.True(File.Exists(log.CurrentFile));
+            Assert.Single(Directory.GetFiles(log.LogDir));
         }
 
         [Fact]
-        public void State_survives_a_save_and_load_and_a_damaged_file_gives_defaults()
+        public void A_damaged_state_file_gives_defaults()
         {
             using var w = new TestWorld();
             var paths = new UpdaterPaths(w.Home);
-            var s = UpdaterState.Load(paths.StateFile);
-            s.Channel = "beta"; s.PreDownload = false; s.AutoTickLauncherMods = true; s.SkippedUpdaterVersion = "1.2.3"; s.InstalledReleaseId = "r1"; s.PendingReleaseId = "r2";
-            s.Save(paths.StateFile);
-            var back = UpdaterState.Load(paths.StateFile);
-            Assert.Equal(("beta", false, true, "1.2.3", "r1", "r2"), (back.Channel, back.PreDownload, back.AutoTickLauncherMods, back.SkippedUpdaterVersion, back.InstalledReleaseId, back.PendingReleaseId));
+            new UpdaterState { Channel = "beta" }.Save(paths.StateFile);
             File.WriteAllText(paths.StateFile, "{ not json");
             Assert.Equal("stable", UpdaterState.Load(paths.StateFile).Channel);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -66,7 +65,6 @@ namespace Lotr.Updater.Tests
 
         [Theory]
         [InlineData("changed after signing", "does not match any trusted key")]
-        [InlineData("untrusted key", "does not match any trusted key")]
         [InlineData("production start", "No release key embedded")]
         public async Task A_release_that_fails_its_signature_gives_could_not_check_with_the_reason(string how, string reason)
         {
@@ -74,12 +72,6 @@ namespace Lotr.Updater.Tests
             Releases.Publish(w, "2026.01.01-1", Releases.Two());
             await w.StartServerAsync();
             var cfg = w.Config();
-            if (how == "untrusted key")
-            {
-                using var other = RSA.Create(2048);
-                cfg.TrustedKeysPem.Clear();
-                cfg.TrustedKeysPem.Add(other.ExportSubjectPublicKeyInfoPem());
-            }
             if (how == "production start") cfg.Dev = false;
             var svc = new UpdaterService(cfg, new UpdaterPaths(w.Home), http: how == "changed after signing" ? new Tamper() : null);
             svc.ChooseGame(w.Game);

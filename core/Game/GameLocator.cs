@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security;
 using System.Xml;
 using System.Xml.Linq;
+using Lotr.Updater.Core.Model;
 using LotR.GameDetection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -63,7 +64,7 @@ namespace Lotr.Updater.Core.Game
         /// Every install the stores know of: Steam libraries, then Epic, then the Xbox app. In a dev run the
         /// fixed game folder is the only game.
         /// </summary>
-        public virtual GameSearch Locate(UpdaterConfig config)
+        public GameSearch Locate(UpdaterConfig config)
         {
             if (config.Dev)
             {
@@ -122,7 +123,7 @@ namespace Lotr.Updater.Core.Game
         /// <see cref="GameStore.None"/> the store is read from the folder's layout (a Steam library, an Epic or
         /// an Xbox app install), else it stays None. A pick of the game's Modules or bin folder is taken as the game.
         /// </summary>
-        public virtual GameSearch Examine(string folder, GameStore store)
+        public GameSearch Examine(string folder, GameStore store)
         {
             var result = new GameSearch();
             if (string.IsNullOrWhiteSpace(folder))
@@ -175,7 +176,7 @@ namespace Lotr.Updater.Core.Game
         private static void Take(GameSearch into, GameSearch one, List<string> notes)
         {
             foreach (var g in one.Found)
-                if (!into.Found.Exists(x => SteamLibraries.SamePath(x.Root, g.Root)))
+                if (!into.Found.Exists(x => UpdaterPaths.SamePath(x.Root, g.Root)))
                     into.Found.Add(g);
             if (one.Found.Count == 0 && one.Message != null) notes.Add(one.Message);
         }

@@ -24,8 +24,7 @@ namespace Lotr.Updater.Core.Game
             "Native", "Multiplayer", "SandBoxCore", "SandBox", "CustomBattle", "StoryMode", "BirthAndDeath",
         };
 
-        // Dated copies kept beside the file; older ones are deleted so repeated ticks do not pile up.
-        private const int KeptCopies = 5;
+        // A dated copy of the list is kept beside it before each change.
         private const string CopyPrefix = ".before-LotR-";
 
         private readonly IProcessProbe _probe;
@@ -107,7 +106,6 @@ namespace Lotr.Updater.Core.Game
             var after = Save(doc, before);
             var copy = KeepCopy(before);
             AtomicFile.WriteAllBytes(FilePath, after);
-            PruneCopies();
 
             var r = Result(LauncherSelectionOutcome.Changed,
                 "Ticked " + Join(mods.Select(x => x.Name).ToList()) + " in the launcher's Multiplayer tab"
@@ -141,8 +139,7 @@ namespace Lotr.Updater.Core.Game
             var running = _probe.RunningGameProcesses();
             if (running.Count == 0) return null;
             return Result(LauncherSelectionOutcome.GameRunning,
-                "Close Bannerlord and its launcher first (" + string.Join(", ", running.Select(p => p.Name).Distinct()) +
-                "): the launcher saves its own mod list when it closes. Nothing was changed.");
+                RunningProcessInfo.GameRunningText(running) + " The launcher saves its own mod list when it closes. Nothing was changed.");
         }
 
         private LauncherSelectionResult NotFound() =>
@@ -349,22 +346,6 @@ namespace Lotr.Updater.Core.Game
                 {
                     // Two ticks in one second: the next free name.
                 }
-            }
-        }
-
-        private void PruneCopies()
-        {
-            var dir = Path.GetDirectoryName(FilePath);
-            var pattern = Path.GetFileNameWithoutExtension(FilePath) + CopyPrefix + "*" + Path.GetExtension(FilePath);
-            try
-            {
-                // The names carry the date, so their order is the age order.
-                foreach (var old in Directory.GetFiles(dir, pattern).OrderByDescending(f => f, StringComparer.Ordinal).Skip(KeptCopies))
-                    File.Delete(old);
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                // An old copy that cannot be deleted does no harm.
             }
         }
 

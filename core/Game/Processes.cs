@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Lotr.Updater.Core.Game
 {
@@ -10,6 +11,10 @@ namespace Lotr.Updater.Core.Game
 
         /// <summary>The process id.</summary>
         public int Pid { get; set; }
+
+        // One text for every refusal while the game runs: the plan, the install and the launcher list.
+        internal static string GameRunningText(IReadOnlyList<RunningProcessInfo> running)
+            => "Bannerlord is running (" + string.Join(", ", running.Select(r => r.Name).Distinct()) + "). Close the game and its launcher first.";
     }
 
     /// <summary>Tells whether Bannerlord or its launcher is running.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Lotr.Updater.Core.Model;
 
 namespace Lotr.Updater.Core.Game
 {
@@ -32,7 +33,7 @@ namespace Lotr.Updater.Core.Game
                 // Current Steam writes { "path" "D:\\SteamLibrary" ... }; older versions wrote "1" "D:\\SteamLibrary".
                 var path = entry.Value ?? entry.Child("path")?.Value;
                 if (string.IsNullOrWhiteSpace(path)) continue;
-                if (!libs.Exists(l => SamePath(l, path))) libs.Add(path);
+                if (!libs.Exists(l => UpdaterPaths.SamePath(l, path))) libs.Add(path);
             }
             return libs;
         }
@@ -74,9 +75,6 @@ namespace Lotr.Updater.Core.Game
                    && string.Equals(steamapps.Name, "steamapps", StringComparison.OrdinalIgnoreCase)
                 ? steamapps.Parent.FullName : null;
         }
-
-        internal static bool SamePath(string a, string b) =>
-            string.Equals(a.TrimEnd('\\', '/'), b.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>One key of a KeyValues file: a string value or a block of children.</summary>
         internal sealed class KvNode

@@ -275,13 +275,8 @@ namespace Lotr.Updater.Core.Install
         private static byte[] ReadLocal(LocalPiece local, ManifestPiece p)
         {
             if (local == null || !File.Exists(local.Path)) return null;
-            var buf = new byte[p.Size];
             using (var f = new FileStream(local.Path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            {
-                if (f.Length < local.Offset + p.Size) return null;
-                f.Position = local.Offset;
-                return InstallPlanner.ReadFull(f, buf) && Sha256Util.Of(buf) == p.Sha256 ? buf : null;
-            }
+                return InstallPlanner.ReadPiece(f, local.Offset, p);
         }
 
         // The folders the install creates, parents first, so an undo can take them away again.
@@ -302,7 +297,7 @@ namespace Lotr.Updater.Core.Install
         {
             var running = _processes.RunningGameProcesses();
             if (running.Count > 0)
-                throw new InvalidOperationException("Bannerlord is running (" + string.Join(", ", running.Select(r => r.Name).Distinct()) + "). Close the game and its launcher, then install again.");
+                throw new InvalidOperationException(RunningProcessInfo.GameRunningText(running));
         }
 
         // Opening a file for ourselves alone fails when another program holds it, before anything moved.

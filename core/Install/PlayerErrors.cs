@@ -53,12 +53,8 @@ namespace Lotr.Updater.Core.Install
         public FileInUseException(string path, string[] holders, Exception inner)
             : base(path + " is in use" + (holders.Length > 0 ? " by " + string.Join(", ", holders) : "") + ".", inner)
         {
-            Path = path;
             Holders = holders;
         }
-
-        /// <summary>The locked file.</summary>
-        public string Path { get; }
 
         /// <summary>The programs holding it, when Windows could name them.</summary>
         public string[] Holders { get; }

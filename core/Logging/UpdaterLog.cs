@@ -70,9 +70,6 @@ namespace Lotr.Updater.Core.Logging
         /// <summary>Raised for every line, on the thread that wrote it.</summary>
         public event Action<LogLine> Line;
 
-        /// <summary>Today's log file.</summary>
-        public string CurrentFile => FileOf(DateTime.Now);
-
         // A line goes into the file of its own day, even when it is written just after midnight.
         private string FileOf(DateTime day) => Path.Combine(LogDir, "updater-" + day.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
 

@@ -15,6 +15,10 @@ namespace Lotr.Updater.Core.Model
         /// <summary>The exe's file name, which peers are recognised by.</summary>
         public const string ExeName = "LotRMPUpdater.exe";
 
+        // As Windows compares paths: full form, any case.
+        internal static bool SamePath(string a, string b)
+            => !string.IsNullOrEmpty(a) && string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+
         /// <summary>A data root at <paramref name="home"/> (the dev <c>--home</c>, or the default).</summary>
         public UpdaterPaths(string home)
         {

@@ -11,16 +11,12 @@ namespace Lotr.Updater.Core.Net
     public sealed class HttpFetchException : Exception
     {
         /// <summary>A failed request.</summary>
-        public HttpFetchException(string url, int? statusCode, string message, TimeSpan? retryAfter = null, Exception inner = null)
+        public HttpFetchException(int? statusCode, string message, TimeSpan? retryAfter = null, Exception inner = null)
             : base(message, inner)
         {
-            Url = url;
             StatusCode = statusCode;
             RetryAfter = retryAfter;
         }
-
-        /// <summary>What was asked for.</summary>
-        public string Url { get; }
 
         /// <summary>The HTTP status, or null when no answer came.</summary>
         public int? StatusCode { get; }
@@ -76,18 +72,18 @@ namespace Lotr.Updater.Core.Net
             }
             catch (HttpRequestException e)
             {
-                throw new HttpFetchException(url, null, "The server could not be reached (" + e.Message + ").", null, e);
+                throw new HttpFetchException(null, "The server could not be reached (" + e.Message + ").", null, e);
             }
             catch (TaskCanceledException e) when (!ct.IsCancellationRequested)
             {
                 // HttpClient reports its own timeout as a cancellation; only the caller's token means "cancelled".
-                throw new HttpFetchException(url, null, "The server did not answer in time.", null, e);
+                throw new HttpFetchException(null, "The server did not answer in time.", null, e);
             }
             if (resp.IsSuccessStatusCode) return resp;
             int code = (int)resp.StatusCode;
             TimeSpan? retry = resp.Headers.RetryAfter?.Delta;
             resp.Dispose();
-            throw new HttpFetchException(url, code, "The server answered " + code.ToString(CultureInfo.InvariantCulture) + " " + resp.ReasonPhrase + " for " + url + ".", retry);
+            throw new HttpFetchException(code, "The server answered " + code.ToString(CultureInfo.InvariantCulture) + " " + resp.ReasonPhrase + " for " + url + ".", retry);
         }
     }
 }

@@ -16,8 +16,5 @@ namespace Lotr.Updater.Core.News
 
         /// <summary>When it was published, as the site wrote it (round-trip), or null.</summary>
         [JsonProperty("date")] public string Date { get; set; }
-
-        /// <summary>Its page on the site, or null.</summary>
-        [JsonProperty("url")] public string Url { get; set; }
     }
 }

@@ -146,22 +146,20 @@ namespace Lotr.Updater.Core.Planning
             using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 for (int i = 0; i < pieces.Count; i++)
-                {
-                    var p = pieces[i];
-                    if (p.Offset + p.Size > f.Length) break;
-                    var buf = new byte[p.Size];
-                    f.Position = p.Offset;
-                    if (ReadFull(f, buf) && Sha256Util.Of(buf) == p.Sha256) found[i] = new LocalPiece { Path = path, Offset = p.Offset };
-                }
+                    if (ReadPiece(f, pieces[i].Offset, pieces[i]) != null) found[i] = new LocalPiece { Path = path, Offset = pieces[i].Offset };
             }
             return found;
         }
 
-        internal static bool ReadFull(Stream s, byte[] buf)
+        /// <summary>The bytes of <paramref name="p"/> in <paramref name="f"/> at <paramref name="offset"/>, or null when they are not there.</summary>
+        internal static byte[] ReadPiece(Stream f, long offset, ManifestPiece p)
         {
+            if (offset + p.Size > f.Length) return null;
+            var buf = new byte[p.Size];
+            f.Position = offset;
             int got = 0, n;
-            while (got < buf.Length && (n = s.Read(buf, got, buf.Length - got)) > 0) got += n;
-            return got == buf.Length;
+            while (got < buf.Length && (n = f.Read(buf, got, buf.Length - got)) > 0) got += n;
+            return got == buf.Length && Sha256Util.Of(buf) == p.Sha256 ? buf : null;
         }
 
         private void AddIssues(InstallPlan plan)
@@ -171,7 +169,7 @@ namespace Lotr.Updater.Core.Planning
                 plan.Issues.Add(new PlanIssue { Severity = IssueSeverity.Blocker, Text = "Windows does not let the updater write in " + modules + ". Check that the folder is not read-only and that your antivirus allows the updater, or run the game from a folder you own." });
             var running = _processes.RunningGameProcesses();
             if (running.Count > 0)
-                plan.Issues.Add(new PlanIssue { Severity = IssueSeverity.Blocker, Text = "Bannerlord is running (" + string.Join(", ", running.Select(r => r.Name).Distinct()) + "). Close the game and its launcher first." });
+                plan.Issues.Add(new PlanIssue { Severity = IssueSeverity.Blocker, Text = RunningProcessInfo.GameRunningText(running) });
             if (!plan.HasChanges) return;
             long need = plan.StagingBytes + plan.DownloadBytes;
             try

@@ -79,19 +79,8 @@ namespace Lotr.Updater.Core.Schedule
         {
             // .NET Framework on Windows knows only Windows ids; .NET on Linux knows IANA ids (and
             // maps Windows ones when ICU is present). Try both.
-            foreach (var id in new[] { "Europe/Paris", "Romance Standard Time" })
-            {
-                try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
-                catch (TimeZoneNotFoundException) { }
-                catch (InvalidTimeZoneException) { }
-            }
-            // A system without time-zone data: the EU rule for Paris (UTC+1; summer time from the last
-            // Sunday of March 02:00 to the last Sunday of October 03:00).
-            var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(
-                DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
-                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 3, 5, DayOfWeek.Sunday),
-                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 3, 0, 0), 10, 5, DayOfWeek.Sunday));
-            return TimeZoneInfo.CreateCustomTimeZone("Europe/Paris", TimeSpan.FromHours(1), "Paris", "CET", "CEST", new[] { rule });
+            try { return TimeZoneInfo.FindSystemTimeZoneById("Europe/Paris"); }
+            catch (TimeZoneNotFoundException) { return TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time"); }
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Lotr.Updater.Core.SelfUpdate
         {
             var pending = PendingSelfUpdate.Load(paths);
             if (pending == null) return SwapOutcome.None("No updater update is waiting.");
-            if (!File.Exists(paths.InstalledExe) || !SamePath(runningExe, paths.InstalledExe))
+            if (!File.Exists(paths.InstalledExe) || !UpdaterPaths.SamePath(runningExe, paths.InstalledExe))
                 return SwapOutcome.None("Updater " + pending.Version + " waits for the installed copy (" + paths.InstalledExe + ") to start.");
             if (AppVersions.Compare(pending.Version, runningVersion) <= 0)
             {
@@ -160,9 +160,5 @@ namespace Lotr.Updater.Core.SelfUpdate
             try { if (File.Exists(file)) File.Delete(file); }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
         }
-
-        // As Windows compares paths: full form, any case.
-        private static bool SamePath(string a, string b)
-            => !string.IsNullOrEmpty(a) && string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
     }
 }

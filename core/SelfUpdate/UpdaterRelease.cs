@@ -19,9 +19,6 @@ namespace Lotr.Updater.Core.SelfUpdate
         /// <summary>The exe's size in bytes.</summary>
         public long Size { get; set; }
 
-        /// <summary>What changed, for the player; may be empty.</summary>
-        public string Notes { get; set; }
-
         /// <summary>The document as the server serves it (the signature covers exactly these bytes).</summary>
         public string ToJson()
         {
@@ -30,7 +27,6 @@ namespace Lotr.Updater.Core.SelfUpdate
                 ["version"] = Version,
                 ["sha256"] = Sha256,
                 ["size"] = Size,
-                ["notes"] = Notes ?? "",
             };
             return o.ToString(Formatting.Indented);
         }
@@ -48,7 +44,6 @@ namespace Lotr.Updater.Core.SelfUpdate
                 Version = SelfInstallPolicy.NormalizeFileVersion((string)o["version"]),
                 Sha256 = ((string)o["sha256"] ?? "").Trim().ToLowerInvariant(),
                 Size = o["size"] != null && o["size"].Type == JTokenType.Integer ? (long)o["size"] : -1,
-                Notes = (string)o["notes"] ?? "",
             };
             // A version that does not read as one could not be ordered, and the hash is what the
             // download is held to: without either the document is useless.

@@ -39,7 +39,6 @@ namespace LotR.DevServer
             var app = builder.Build();
             var data = new DevData { Dir = Path.GetFullPath(dataDir), Keys = DevKeys.LoadOrCreate(dataDir) };
             // Each part of the server's work maps its own routes (ServerEndpoints gives the layout).
-            app.MapGet("/", () => "LotR MP dev server");
             app.MapUpdaterReleases(data);
             app.MapSite(data);
             app.MapReleases(data);

@@ -89,14 +89,14 @@ namespace LotR.DevServer
                 lock (_built)
                 {
                     if (_built.TryGetValue(channel, out var b) && b.Fingerprint == fp) return b;
-                    b = Build(channel, dir, files);
+                    b = Build(dir, files);
                     if (b != null) b.Fingerprint = fp;
                     _built[channel] = b;
                     return b;
                 }
             }
 
-            private Built Build(string channel, string dir, List<string> files)
+            private Built Build(string dir, List<string> files)
             {
                 var infoFile = Path.Combine(dir, "release.json");
                 var info = File.Exists(infoFile) ? JsonConvert.DeserializeObject<ReleaseInfo>(File.ReadAllText(infoFile)) : new ReleaseInfo();
@@ -107,8 +107,6 @@ namespace LotR.DevServer
                 var m = new ReleaseManifest
                 {
                     ReleaseId = info.ReleaseId ?? newest.ToString("yyyy.MM.dd-HHmmss", CultureInfo.InvariantCulture),
-                    Channel = channel,
-                    CreatedUtc = newest.ToString("o", CultureInfo.InvariantCulture),
                     Notes = info.Notes ?? new Dictionary<string, string>(),
                 };
                 var listed = info.Modules.Where(x => folders.Contains(x.Folder ?? x.Id)).ToList();

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Lotr.Updater.Core.Net;
 using Microsoft.AspNetCore.Builder;
@@ -20,16 +19,12 @@ namespace LotR.DevServer
     /// </summary>
     public static class SiteRoutes
     {
-        /// <summary>How long a support code stays valid; older uploads are deleted.</summary>
+        /// <summary>How long a support code stays valid.</summary>
         public static readonly TimeSpan SupportLifetime = TimeSpan.FromDays(7);
-
-        // Larger than any real support log (a few hundred lines); anything bigger is refused.
-        private const int MaxSupportBytes = 2 * 1024 * 1024;
 
         // Letters and digits that cannot be mistaken for one another when read out.
         private const string CodeAlphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
 
-        private static readonly Regex SafeId = new Regex(@"^[A-Za-z0-9_-][A-Za-z0-9._-]*$");
         private static readonly object SupportGate = new object();
 
         /// <summary>Maps the routes at the paths <see cref="ServerEndpoints"/> gives.</summary>
@@ -38,8 +33,7 @@ namespace LotR.DevServer
             var ep = data.Layout;
             app.MapGet(DevData.Route(ep.Notice), () => JsonFile(Path.Combine(data.Dir, "notice.json")));
             app.MapGet(DevData.Route(ep.SiteHub), () => JsonFile(Path.Combine(data.Dir, "site", "hub.json")));
-            app.MapGet(DevData.Route(ep.Security("{releaseId}")), (string releaseId) =>
-                SafeId.IsMatch(releaseId) ? JsonFile(Path.Combine(data.Dir, "security", releaseId + ".json")) : Results.NotFound());
+            app.MapGet(DevData.Route(ep.Security("{releaseId}")), (string releaseId) => JsonFile(Path.Combine(data.Dir, "security", releaseId + ".json")));
             app.MapPost(DevData.Route(ep.Support), (HttpRequest req) => ReceiveSupport(req, data));
         }
 
@@ -48,20 +42,15 @@ namespace LotR.DevServer
 
         private static async Task<IResult> ReceiveSupport(HttpRequest req, DevData data)
         {
-            if (req.ContentLength > MaxSupportBytes) return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
             string text;
             using (var r = new StreamReader(req.Body, Encoding.UTF8))
                 text = await r.ReadToEndAsync();
-            if (Encoding.UTF8.GetByteCount(text) > MaxSupportBytes) return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
             var dir = Path.Combine(data.Dir, "support");
             var now = DateTime.UtcNow;
             string code;
             lock (SupportGate)
             {
                 Directory.CreateDirectory(dir);
-                // An expired code must find nothing.
-                foreach (var old in Directory.GetFiles(dir, "*.txt"))
-                    if (File.GetLastWriteTimeUtc(old) < now - SupportLifetime) File.Delete(old);
                 // Each upload gets a code never handed out while its file is kept.
                 do code = NewCode(); while (File.Exists(Path.Combine(dir, code + ".txt")));
                 File.WriteAllText(Path.Combine(dir, code + ".txt"), text, new UTF8Encoding(false));

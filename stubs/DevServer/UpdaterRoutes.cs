@@ -13,9 +13,8 @@ using Microsoft.AspNetCore.Http;
 namespace LotR.DevServer
 {
     /// <summary>
-    /// Serves the updater builds found at <c>&lt;data&gt;/updater/&lt;channel&gt;/&lt;version&gt;/LotRMPUpdater.exe</c>
-    /// (an optional <c>notes.txt</c> beside it): the channel's newest build as a signed release
-    /// document, and each build's exe.
+    /// Serves the updater builds found at <c>&lt;data&gt;/updater/&lt;channel&gt;/&lt;version&gt;/LotRMPUpdater.exe</c>:
+    /// the channel's newest build as a signed release document, and each build's exe.
     /// </summary>
     public static class UpdaterRoutes
     {
@@ -67,13 +66,11 @@ namespace LotR.DevServer
                 .LastOrDefault();
             if (newest == null) return null;
             var exe = ExeOf(data, channel, newest);
-            var notes = Path.Combine(dir, newest, "notes.txt");
             var release = new UpdaterRelease
             {
                 Version = newest,
                 Sha256 = Sha256Util.OfFile(exe),
                 Size = new FileInfo(exe).Length,
-                Notes = File.Exists(notes) ? File.ReadAllText(notes).Trim() : "",
             };
             return Encoding.UTF8.GetBytes(release.ToJson());
         }

@@ -14,12 +14,6 @@ namespace LotR.Releases.Model
         /// <summary>The release's id, e.g. "2026.12.13-1"; ids of one channel sort in release order.</summary>
         [JsonProperty("releaseId")] public string ReleaseId { get; set; }
 
-        /// <summary>"stable" or "beta".</summary>
-        [JsonProperty("channel")] public string Channel { get; set; }
-
-        /// <summary>When the release was built, round-trip UTC.</summary>
-        [JsonProperty("createdUtc")] public string CreatedUtc { get; set; }
-
         /// <summary>Release notes by language ("en", …).</summary>
         [JsonProperty("notes")] public Dictionary<string, string> Notes { get; set; } = new Dictionary<string, string>();
 
