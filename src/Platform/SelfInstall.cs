@@ -182,9 +182,17 @@ public static class SelfInstall
             {
                 Directory.CreateDirectory(p.AppDir);
                 // Unlike CopyIn this overwrites in place, so it fails with an IOException if the
-                // installed copy is running; the catch below logs that.
-                IOFile.Copy(CurrentExe, target, true);
-                log.Info("Installed the updater in " + p.AppDir);
+                // installed copy is running; that is logged here, and the entry and shortcuts
+                // below still go to the copy that is there.
+                try
+                {
+                    IOFile.Copy(CurrentExe, target, true);
+                    log.Info("Installed the updater in " + p.AppDir);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    log.Warn("Could not copy the updater to " + p.AppDir + " (" + e.Message + ").");
+                }
             }
 
             if (targets.Registry)
@@ -192,7 +200,8 @@ public static class SelfInstall
                 // A per-user uninstall entry.
                 using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
                 key.SetValue("DisplayName", DisplayName);
-                key.SetValue("DisplayVersion", version);
+                // The version of the copy that is installed, which may be a newer one kept above.
+                key.SetValue("DisplayVersion", FileVersionOf(target) ?? version);
                 key.SetValue("Publisher", "LotR MP Event team");
                 key.SetValue("DisplayIcon", target + ",0");
                 key.SetValue("InstallLocation", p.AppDir);
@@ -200,7 +209,7 @@ public static class SelfInstall
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                 // Size in kilobytes; this throws if the installed exe is absent, which happens
-                // when the copy above failed.
+                // when the copy above failed and no copy was installed before.
                 key.SetValue("EstimatedSize", (int)(new FileInfo(target).Length / 1024),
                              RegistryValueKind.DWord);
             }

@@ -34,6 +34,8 @@ public static class StartupGuard
     private static int _fatalShown;
     private static Timer? _watchdog;
     private static bool _rendered;
+    // Rendered (UI thread) and the watchdog (pool thread) check and claim _rendered under it.
+    private static readonly object RenderGate = new();
     private static string _version = "?";
 
     /// <summary>The first frame has to appear within this time.</summary>
@@ -365,11 +367,14 @@ public static class StartupGuard
     /// <summary>The first frame composited — rendering works, so the watchdog can stand down.</summary>
     public static void Rendered()
     {
-        if (_rendered)
+        lock (RenderGate)
         {
-            return;
+            if (_rendered)
+            {
+                return;
+            }
+            _rendered = true;
         }
-        _rendered = true;
         _watchdog?.Dispose();
         try
         {
@@ -392,9 +397,14 @@ public static class StartupGuard
     /// </summary>
     private static void OnRenderTimeout()
     {
-        if (_rendered)
+        lock (RenderGate)
         {
-            return;
+            if (_rendered)
+            {
+                return;
+            }
+            // A restart claims the start, so a first frame from now on cannot also confirm it.
+            _rendered = !SoftwareRendering;
         }
         // Already in software mode there is nothing further to fall back to, so it keeps waiting
         // instead of restarting in a loop.
