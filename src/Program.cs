@@ -45,7 +45,7 @@ namespace Lotr.Updater
 
         /// <summary>
         /// `--safe-mode`: render everything in software, day one. The way back
-        /// onto the window a bad video driver would hide (F-SELF-GPU).
+        /// onto the window a bad video driver would hide.
         /// </summary>
         public bool SafeMode { get; private set; }
 
@@ -295,8 +295,8 @@ namespace Lotr.Updater
 
         /// <summary>
         /// Swap a pending updater update in and start the new copy — before
-        /// anything is open, and on the SAME deal as every other updater update
-        /// (F-SELF-SWAP). A swap whose replacement will not run is turned back,
+        /// anything is open, and on the SAME deal as every other updater update.
+        /// A swap whose replacement will not run is turned back,
         /// by the copy parked beside it, on the next start.
         ///
         /// Returns the process exit code to leave with, or null to carry on —
@@ -631,7 +631,7 @@ namespace Lotr.Updater
             // there is nothing of its version to lose — and take over rather
             // than asking.
             if (peer == null && takeover && strays.Count > 0
-                && strays.All(x => Lotr.Updater.Core.SelfUpdate.AppVersions.Compare(PeerProcesses.VersionOf(PeerProcesses.PathOf(x)), Version) < 0))
+                && strays.All(x => AppVersions.Compare(PeerProcesses.VersionOf(PeerProcesses.PathOf(x)), Version) < 0))
             {
                 log.Info("An older updater (0.1.x) is running; it is closed so this version takes over.");
             }
@@ -642,7 +642,7 @@ namespace Lotr.Updater
                     "The updater is already running but not responding.\n\n"
                     + "Close it and start again?\n\n"
                     + "OK: close it and restart.     Cancel: leave it as it is.",
-                    0x31) == 1;
+                    StartupGuard.MB_OKCANCEL | StartupGuard.MB_ICONWARNING) == StartupGuard.IDOK;
                 if (!ok)
                 {
                     // Processes not killed are disposed here, because Kill is the only other place
@@ -658,7 +658,7 @@ namespace Lotr.Updater
             log.Error("The other updater could not be closed.");
             StartupGuard.Message(
                 "The other updater could not be closed. Restart your PC, then start the updater again.",
-                0x10);
+                StartupGuard.MB_ICONERROR);
             return 1;
         }
 
