@@ -78,7 +78,7 @@ public static class StartupGuard
 
     public static void Trace(string step)
     {
-        var entry = "Start-up: " + step + " (+" + Clock.ElapsedMilliseconds.ToString() + " ms)";
+        var entry = "Start-up: " + step + " (+" + Clock.ElapsedMilliseconds + " ms)";
         lock (Steps)
         {
             Steps.Add(entry);
@@ -321,11 +321,11 @@ public static class StartupGuard
         if (decision.Software)
         {
             // This must run before any WPF window is created to take effect for the process.
-            System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+            RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
             SoftwareRendering = true;
         }
         // RenderCapability.Tier keeps the tier in its high word; shifting by 16 gives 0, 1 or 2.
-        Trace("rendering: " + (decision.Software ? "software (" + decision.Reason + ")" : "hardware (tier " + (System.Windows.Media.RenderCapability.Tier >> 16).ToString() + ")"));
+        Trace("rendering: " + (decision.Software ? "software (" + decision.Reason + ")" : "hardware (tier " + (RenderCapability.Tier >> 16) + ")"));
     }
 
     private static void SaveSoftwareChoice(string reason)
@@ -410,12 +410,12 @@ public static class StartupGuard
         // instead of restarting in a loop.
         if (SoftwareRendering)
         {
-            _log?.Write(LogLevel.Warn, "The window has not rendered after " + RenderTimeout.TotalSeconds.ToString() + " s, even in software rendering. Waiting.");
+            _log?.Write(LogLevel.Warn, "The window has not rendered after " + RenderTimeout.TotalSeconds + " s, even in software rendering. Waiting.");
             return;
         }
         // The choice is saved before restarting, so even if the restart fails the next manual
         // start uses software rendering.
-        SaveSoftwareChoice("the window did not render within " + RenderTimeout.TotalSeconds.ToString() + " s (graphics driver or overlay)");
+        SaveSoftwareChoice("the window did not render within " + RenderTimeout.TotalSeconds + " s (graphics driver or overlay)");
         try
         {
             var exe = Program.ExePath;
@@ -469,7 +469,7 @@ public static class StartupGuard
         if (probation != null && string.Equals(probation.Version, _version, StringComparison.OrdinalIgnoreCase))
         {
             SelfUpdateProbation.Clear(_paths);
-            _log?.Write(LogLevel.Info, "Updater " + _version + " started fine after its update (start " + probation.Starts.ToString() + ").");
+            _log?.Write(LogLevel.Info, "Updater " + _version + " started fine after its update (start " + probation.Starts + ").");
         }
     }
 }
