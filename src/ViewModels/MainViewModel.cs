@@ -97,13 +97,13 @@ namespace Lotr.Updater.ViewModels
             CopyLogCommand = new RelayCommand(() =>
             {
                 try { Clipboard.SetText(SupportLog ?? ""); SupportStatus = "The log is in your clipboard."; }
-                catch (System.Exception e) { _svc.Log.Warn("Clipboard: " + e.Message); SupportStatus = "The clipboard is busy (another program is using it). Try again in a moment."; }
+                catch (Exception e) { _svc.Log.Warn("Clipboard: " + e.Message); SupportStatus = "The clipboard is busy (another program is using it). Try again in a moment."; }
             });
             ReportProblemCommand = new RelayCommand(p => OpenReport(p as string), _ => !Busy);
             CopySupportCodeCommand = new RelayCommand(() =>
             {
                 try { Clipboard.SetText(SupportCode ?? ""); SupportStatus = "Code copied. Paste it in your Discord ticket."; }
-                catch (System.Exception e) { _svc.Log.Warn("Clipboard: " + e.Message); SupportStatus = "The clipboard is busy. Select the code and copy it by hand."; }
+                catch (Exception e) { _svc.Log.Warn("Clipboard: " + e.Message); SupportStatus = "The clipboard is busy. Select the code and copy it by hand."; }
             }, () => !string.IsNullOrEmpty(SupportCode));
             RefreshLogCommand = new RelayCommand(RefreshSupportLog);
             OpenLogsCommand = new RelayCommand(() => OpenFolder(_svc.Paths.LogDir));
@@ -222,9 +222,9 @@ namespace Lotr.Updater.ViewModels
             var next = EventSchedule.Next(now, _siteMusters);
             var paris = TimeZoneInfo.ConvertTimeFromUtc(next.StartUtc, EventSchedule.Paris);
             var local = next.StartUtc.ToLocalTime();
-            var fr = CultureInfo.GetCultureInfo("en-GB");
-            NextBattle = paris.ToString("dddd d MMMM", fr) + " · " + paris.ToString("HH:mm", fr) + " Paris time"
-                         + (Math.Abs((local - paris).TotalMinutes) > 1 ? " (" + local.ToString("HH:mm", fr) + " on your clock)" : "");
+            var english = CultureInfo.GetCultureInfo("en-GB");
+            NextBattle = paris.ToString("dddd d MMMM", english) + " · " + paris.ToString("HH:mm", english) + " Paris time"
+                         + (Math.Abs((local - paris).TotalMinutes) > 1 ? " (" + local.ToString("HH:mm", english) + " on your clock)" : "");
             Countdown = EventSchedule.Countdown(now, _siteMusters);
             // BattleSoon turns on when the battle starts in less than 6 hours.
             BattleSoon = next.StartUtc - now < TimeSpan.FromHours(6);
@@ -283,7 +283,6 @@ namespace Lotr.Updater.ViewModels
             GamePath = g.Root;
             GameNote = g.Writable == false ? "Windows does not let this app write in the Modules folder. See Update plan for what to do." : null;
             GamePathSetting = g.Root;
-            var desc = GameLauncher.Describe(g);
             LaunchHint = g.Store == LotR.GameDetection.GameStore.Steam ? "Opens Bannerlord through Steam (official launcher)."
                        : g.Store == LotR.GameDetection.GameStore.Epic ? "Opens Bannerlord through the Epic Games Launcher."
                        : "Opens the official Bannerlord launcher.";
@@ -299,7 +298,7 @@ namespace Lotr.Updater.ViewModels
 
             var release = _latest?.Manifest ?? mine;
             // The "admin-client" module is never offered for ticking.
-            var wanted = release == null ? new System.Collections.Generic.List<string>()
+            var wanted = release == null ? new List<string>()
                 : release.Modules.Where(x => !string.Equals(x.Role, "admin-client", StringComparison.Ordinal))
                          .OrderBy(x => x.IsCore() ? 0 : 1).Select(x => x.DisplayName()).ToList();
             // wanted is empty when no manifest is known, and then no hint is shown.
@@ -310,7 +309,7 @@ namespace Lotr.Updater.ViewModels
         }
 
         static string Plural(int n, string word) { return n + " " + word + (n == 1 ? "" : "s"); }
-        static string Join(System.Collections.Generic.IReadOnlyList<string> xs)
+        static string Join(IReadOnlyList<string> xs)
         {
             // Needs at least one item: ["A","B","C"] gives "A, B and C", and ["A"] gives "A". An
             // empty list would index -1, so callers check Count first.
@@ -602,9 +601,9 @@ namespace Lotr.Updater.ViewModels
             if (link == null) return;
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link) { UseShellExecute = true })?.Dispose();
+                Process.Start(new ProcessStartInfo(link) { UseShellExecute = true })?.Dispose();
             }
-            catch (System.Exception e) { _svc.Log.Warn(e.Message); }
+            catch (Exception e) { _svc.Log.Warn(e.Message); }
         }
 
         void ApplyCheck(CheckResult r)
@@ -778,8 +777,7 @@ namespace Lotr.Updater.ViewModels
             // text does not grow without limit.
             if (_log.Length > 200000) _log.Remove(0, _log.Length - 150000);
             LogText = _log.ToString();
-            var h = LogAppended;
-            if (h != null) h();
+            LogAppended?.Invoke();
         }
 
         readonly DispatcherTimer _logFlush;
@@ -1158,13 +1156,13 @@ namespace Lotr.Updater.ViewModels
             if (id.Length == 0 || !id.All(char.IsDigit)) return;
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("steam://url/CommunityFilePage/" + id) { UseShellExecute = true })?.Dispose();
+                Process.Start(new ProcessStartInfo("steam://url/CommunityFilePage/" + id) { UseShellExecute = true })?.Dispose();
             }
             catch (Exception)
             {
                 // If the steam: scheme cannot be opened, the same item is opened on the Steam
                 // Community website.
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://steamcommunity.com/sharedfiles/filedetails/?id=" + id) { UseShellExecute = true })?.Dispose(); }
+                try { Process.Start(new ProcessStartInfo("https://steamcommunity.com/sharedfiles/filedetails/?id=" + id) { UseShellExecute = true })?.Dispose(); }
                 catch (Exception e) { _svc.Log.Warn(e.Message); }
             }
         }
@@ -1177,7 +1175,7 @@ namespace Lotr.Updater.ViewModels
                 // written there.
                 Directory.CreateDirectory(path);
                 // The path is quoted because it may contain spaces.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true })?.Dispose();
+                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true })?.Dispose();
             }
             catch (Exception e) { _svc.Log.Warn(e.Message); }
         }
@@ -1276,7 +1274,7 @@ namespace Lotr.Updater.ViewModels
             InstallingNow = _installing;
             WaitingLine = Busy && !_installing;
 
-            var mods = head == null ? new System.Collections.Generic.List<ManifestModule>()
+            var mods = head == null ? new List<ManifestModule>()
                 : head.Modules.Where(x => !string.Equals(x.Role, "admin-client", StringComparison.Ordinal))
                       .OrderBy(x => x.IsCore() ? 1 : 0).ToList();
             BannerModules.Clear();
@@ -1666,7 +1664,7 @@ namespace Lotr.Updater.ViewModels
         {
             var url = ChroniclesUrl;
             if (url == null) return;
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
             catch (Exception e) { _svc.Log.Warn(e.Message); }
         }
     }
