@@ -103,9 +103,9 @@ public partial class MainWindow : Window
     private void FitBanner()
     {
         // Below 600 pixels of height the crest is hidden and the top margin drops from 22 to 16.
-        var short_ = ActualHeight < 600;
-        BannerCrest.Visibility = short_ ? Visibility.Collapsed : Visibility.Visible;
-        BannerBody.Margin = new Thickness(16, short_ ? 16 : 22, 16, 78);
+        var tooShort = ActualHeight < 600;
+        BannerCrest.Visibility = tooShort ? Visibility.Collapsed : Visibility.Visible;
+        BannerBody.Margin = new Thickness(16, tooShort ? 16 : 22, 16, 78);
     }
 
     private async Task BeginAsync()
@@ -240,13 +240,13 @@ public partial class MainWindow : Window
         _vm.UpdaterUpdateText = null;
 
         // Edit a file by hand, then verify.
-        var anyFile = System.Linq.Enumerable.FirstOrDefault(System.IO.Directory.GetFiles(System.IO.Path.Combine(_vm.Service.Game.ModulesPath, "LotRMPEvent"), "*.xml", System.IO.SearchOption.AllDirectories),
-            f => !f.EndsWith("SubModule.xml"));
+        var anyFile = Directory.GetFiles(Path.Combine(_vm.Service.Game.ModulesPath, "LotRMPEvent"), "*.xml", SearchOption.AllDirectories)
+            .FirstOrDefault(f => !f.EndsWith("SubModule.xml"));
         if (anyFile is not null)
         {
             File.AppendAllText(anyFile, "<!-- edited by hand -->");
             // Also mark the file as downloaded from the internet.
-            var cmd = new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(Environment.SystemDirectory, "cmd.exe"),
+            var cmd = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
                 $"/c echo [ZoneTransfer]>\"{anyFile}:Zone.Identifier\"")
             { CreateNoWindow = true, UseShellExecute = false };
             // The wait is capped at 5 s so a stuck shell cannot hold up the tour.
